@@ -1,0 +1,11 @@
+namespace Resto.Front.Api.MineNor.Enums
+{
+    /// <summary>
+    /// Reservation kind: simple reserve or banquet.
+    /// </summary>
+    public enum ReservationType
+    {
+        Reserve,
+        Banquet
+    }
+}

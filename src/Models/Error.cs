@@ -1,0 +1,12 @@
+namespace Resto.Front.Api.MineNor.Models
+{
+    /// <summary>
+    /// Error code and text returned in message headers.
+    /// </summary>
+    public class Error
+    {
+        public int Code { get; set; }
+
+        public string Message { get; set; }
+    }
+}
