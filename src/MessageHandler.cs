@@ -16,6 +16,7 @@ using Resto.Front.Api.MineNor.Helpers;
 using Resto.Front.Api.MineNor.Interfaces;
 using Resto.Front.Api.MineNor.Models;
 using Resto.Front.Api.MineNor.Properties;
+using Settings = Resto.Front.Api.MineNor.Properties.Settings;
 
 namespace Resto.Front.Api.MineNor
 {
@@ -677,7 +678,7 @@ namespace Resto.Front.Api.MineNor
         {
             string errorMessage = null;
             FiscalNotificationPaymentInfo paymentInfo = null;
-            var fiskResult = new global::FiskalizationResult();
+            var fiskResult = new FiskalizationResult();
             try
             {
                 // Извлекаем payment_info из body для включения в уведомление

@@ -528,6 +528,11 @@ namespace Resto.Front.Api.MineNor
             }
         }
 
+        public void OnNext(IScreen value)
+        {
+            CurrentScreen = value;
+        }
+
         public void OnError(Exception error)
         {
         }

@@ -10,6 +10,7 @@ using Resto.Front.Api.MineNor.Helpers;
 using Resto.Front.Api.MineNor.Interfaces;
 using Resto.Front.Api.MineNor.Models;
 using Resto.Front.Api.MineNor.Properties;
+using Settings = Resto.Front.Api.MineNor.Properties.Settings;
 using Resto.Front.Api.MineNor.Services;
 using WebSocket = System.Net.WebSockets.WebSocket;
 

@@ -10,31 +10,4 @@ namespace Resto.Front.Api.MineNor.Enums
         Reserve,
         Banquet,
     }
-
-    public enum ReservationFilterStatusCode
-    {
-        Active,
-        Late,
-        Start,
-        Canceled,
-        Completed
-    }
-
-    /// <summary>
-    /// Completed comes before Canceled here, unlike ReservationFilterStatusCode, so their numbers
-    /// differ between the two enums.
-    /// </summary>
-    public enum BanquetStatusCode
-    {
-        [Description("Действует")]
-        Active,
-        [Description("Опаздывают")]
-        Late,
-        [Description("Начался")]
-        Start,
-        [Description("Проведен")]
-        Completed,
-        [Description("Снят")]
-        Canceled
-    }
 }

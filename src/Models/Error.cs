@@ -9,4 +9,12 @@ namespace Resto.Front.Api.MineNor.Models
 
         public string Message { get; set; }
     }
+
+    /// <summary>
+    /// Reply body that carries its error in payload.
+    /// </summary>
+    public class Error<T>
+    {
+        public T payload { get; set; }
+    }
 }

@@ -11,6 +11,8 @@ namespace Resto.Front.Api.MineNor.Models
 
         public string title { get; set; }
 
+        public string type { get; set; }
+
         public decimal vat { get; set; }
 
         public decimal amount { get; set; }

@@ -31,5 +31,28 @@ namespace Resto.Front.Api.MineNor.Models
         public string pos_order_type { get; set; }
 
         public string tips_link { get; set; }
+
+        public string parent_order_uuid { get; set; }
+
+        public List<Classificator> classificators { get; set; }
+    }
+
+    /// <summary>
+    /// Reply body that carries its orders in payload.
+    /// </summary>
+    public class Order<T>
+    {
+        public T payload { get; set; }
+    }
+
+    public class Order<T, TError> : Order<T>
+    {
+        public Order(T payload, TError error)
+        {
+            this.payload = payload;
+            this.error = error;
+        }
+
+        public TError error { get; set; }
     }
 }

@@ -9,6 +9,7 @@ using Resto.Front.Api.MineNor.Interfaces;
 using Resto.Front.Api.MineNor.Models;
 using Resto.Front.Api.MineNor.Helpers;
 using Resto.Front.Api.MineNor.Properties;
+using Settings = Resto.Front.Api.MineNor.Properties.Settings;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.DataTransferObjects;
@@ -180,7 +181,7 @@ public class PaymentService : IPaymentService, IDisposable
             try
             {
                 var currentOrder = splittedOrder;
-                ExternalDataHelper.SaveExternalDataToSplittedOrders(externalData, currentOrder.Id);
+                ExternalDataHelper.SaveExternalDataToSplittedOrders(externalData, new[] { currentOrder });
 
                 var checkResult = _operations.NeedToSplitOrderBeforePayment(_operations.GetOrderById(currentOrder.Id));
 
@@ -1018,7 +1019,7 @@ public class PaymentService : IPaymentService, IDisposable
         foreach (var splittedOrder in splittedOrders)
         {
             var currentOrder = splittedOrder;
-            ExternalDataHelper.SaveExternalDataToSplittedOrders(externalData, currentOrder.Id);
+            ExternalDataHelper.SaveExternalDataToSplittedOrders(externalData, new[] { currentOrder });
 
             var checkResult = _operations.NeedToSplitOrderBeforePayment(_operations.GetOrderById(currentOrder.Id));
 

@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Host;
+using Resto.Front.Api.MineNor.Helpers;
+using Resto.Front.Api.MineNor.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Resto.Front.Api.MineNor.Tests
+{
+    /// <summary>
+    /// The in-memory till behind PluginContext, and MessageHandler built the way YandexSocket's
+    /// constructor builds it, with what it sends collected.
+    /// </summary>
+    internal sealed class Till
+    {
+        public readonly InMemoryHost Host = InMemoryHost.WithSmallRestaurant(SettingsSecretWrapper.Pin);
+        public readonly ConsoleLog Log = new ConsoleLog { Echo = false };
+        public readonly List<string> Sent = new List<string>();
+        public readonly MessageHandler Handler;
+
+        public Till()
+        {
+            Host.Output = null;
+            Host.Install(Log);
+            var guestService = new GuestService(Host, Log);
+            var reservationService = new ReservationService(Host, Log, guestService);
+            var paymentService = new PaymentService(Host, Log);
+            Handler = new MessageHandler(Log, reservationService, paymentService, guestService,
+                text => { lock (Sent) Sent.Add(text); return Task.CompletedTask; },
+                text => { lock (Sent) Sent.Add(text); });
+        }
+
+        /// <summary>Hands one request to the handler and returns the reply it sends.</summary>
+        public JObject Ask(string request)
+        {
+            var before = Sent.Count;
+            Handler.HandleMessageAsync(request).GetAwaiter().GetResult();
+            return JObject.Parse(Sent.Skip(before).Single());
+        }
+
+        public Order OrderAt(int table, params (string number, decimal amount)[] items)
+        {
+            var order = new Order { TableList = { Host.Sections[0].TableList.Single(t => t.Number == table) }, Waiter = Host.Users[0] };
+            foreach (var (number, amount) in items)
+                order.Add(Host.Products.Single(p => p.Number == number), amount);
+            return Host.AddOrder(order);
+        }
+    }
+}
