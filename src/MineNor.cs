@@ -144,6 +144,12 @@ namespace Resto.Front.Api.MineNor
                 subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
                 subscriptions.Push(
                     PluginContext.Operations.AddButtonToPluginsMenu("Яндекс.Еда - настройка", Setting));
+                subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(serviceName,
+                    sendSettingsOperationName, data => { SaveSettings(JsonConvert.DeserializeObject<Dictionary<string, string>>(data)); return null; }));
+                subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(serviceName,
+                    getSettingsOperationName, _ => JsonConvert.SerializeObject(SharedSettings())));
+                if (PluginContext.Operations.GetHostTerminalsGroup().MainTerminal?.Id != PluginContext.Operations.GetHostTerminal().Id)
+                    GetSettingsFromMainTerminal();
                 // Caches external data for the orders already present before the pending entries
                 // load.
                 PluginContext.Operations.GetOrders(false, true).ToList().ForEach(order => SaveExternalData(order.Id));
@@ -267,6 +273,7 @@ namespace Resto.Front.Api.MineNor
                     Properties.Settings.Default.Save();
                     ctx.Item1.ShowOkPopup("Яндекс.Еда настройка",
                         "Настройки успешно получены\r\n\r\n" + JsonConvert.SerializeObject(connectResponse.settings));
+                    SyncSettings(connectResponse.settings);
                     ConnectToWebsocket();
                     return;
                 }
@@ -340,6 +347,14 @@ namespace Resto.Front.Api.MineNor
                 return;
             }
         }
+
+        /// <summary>
+        /// The terminal's own settings of the group: the application-scoped text settings.
+        /// </summary>
+        private static Dictionary<string, string> SharedSettings() =>
+            Properties.Settings.Default.Properties.Cast<System.Configuration.SettingsProperty>()
+                .Where(p => p.PropertyType == typeof(string) && p.Attributes[typeof(System.Configuration.ApplicationScopedSettingAttribute)] != null)
+                .ToDictionary(p => p.Name, p => (string)Properties.Settings.Default[p.Name]);
 
         /// <summary>
         /// Each key must name a defined setting with a non-null value, because the old value is

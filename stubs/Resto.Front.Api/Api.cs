@@ -51,6 +51,8 @@ namespace Resto.Front.Api
         IReadOnlyList<ITerminalsGroup> GetTerminalsGroups();
         IReadOnlyList<ITerminal> GetTerminalsGroupTerminals(ITerminalsGroup group);
         TResult CallExternalOperation<TRequest, TResult>(int moduleId, string serviceName, string operationName, TRequest request, ITerminal terminal);
+        IDisposable RegisterExternalOperation<TRequest, TResult>(string serviceName, string operationName, Func<TRequest, TResult> handler);
+        ITerminal GetHostTerminal();
         bool IsAllCafeSessionsOpen();
         IPointOfSale TryGetPointOfSaleByCookingPlaceType(ICookingPlaceType cookingPlaceType);
         IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> onClick);

@@ -53,6 +53,7 @@ namespace Resto.Front.Api.Host
         public Restaurant Restaurant { get; set; } = new Restaurant();
         public List<TerminalsGroup> TerminalsGroups { get; } = new List<TerminalsGroup>();
         public TerminalsGroup HostGroup { get; set; }
+        public ITerminal HostTerminal { get; set; }
         public List<Section> Sections { get; } = new List<Section>();
         public List<PointOfSale> PointsOfSale { get; } = new List<PointOfSale>();
         public List<Product> Products { get; } = new List<Product>();
@@ -78,6 +79,7 @@ namespace Resto.Front.Api.Host
         {
             var host = new InMemoryHost();
             var terminal = new Terminal();
+            host.HostTerminal = terminal;
             host.HostGroup = new TerminalsGroup { MainTerminal = terminal };
             host.HostGroup.Terminals.Add(terminal);
             host.TerminalsGroups.Add(host.HostGroup);
@@ -139,6 +141,7 @@ namespace Resto.Front.Api.Host
         public ITerminalsGroup GetHostTerminalsGroup() => HostGroup;
         public IReadOnlyList<ITerminalsGroup> GetTerminalsGroups() => TerminalsGroups;
         public IReadOnlyList<ITerminal> GetTerminalsGroupTerminals(ITerminalsGroup group) => ((TerminalsGroup)group).Terminals;
+        public ITerminal GetHostTerminal() => HostTerminal;
         public bool IsAllCafeSessionsOpen() => CafeSessionOpen;
         public IReadOnlyList<IRestaurantSection> GetRestaurantSections() => Sections;
         public IReadOnlyList<ITable> GetTables() => Sections.SelectMany(s => s.TableList).ToList();
@@ -151,11 +154,18 @@ namespace Resto.Front.Api.Host
         private PointOfSale PointOfSaleOf(IProduct product) =>
             (PointOfSale)TryGetPointOfSaleByCookingPlaceType(product?.CookingPlaceType) ?? PointsOfSale.FirstOrDefault();
 
+        /// <summary>Routes the call to the handler registered for that service and operation.</summary>
         public TResult CallExternalOperation<TRequest, TResult>(int moduleId, string serviceName, string operationName, TRequest request, ITerminal terminal)
         {
             if (!ExternalOperations.TryGetValue((serviceName, operationName), out var handler))
                 throw new InvalidOperationException($"No operation {serviceName}/{operationName} on terminal {terminal?.Id}");
             return (TResult)handler(request);
+        }
+
+        public IDisposable RegisterExternalOperation<TRequest, TResult>(string serviceName, string operationName, Func<TRequest, TResult> handler)
+        {
+            ExternalOperations[(serviceName, operationName)] = request => handler((TRequest)request);
+            return new Registration(() => ExternalOperations.Remove((serviceName, operationName)));
         }
         #endregion
 

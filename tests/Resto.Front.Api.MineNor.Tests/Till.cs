@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Host;
 using Resto.Front.Api.MineNor.Helpers;
+using Resto.Front.Api.MineNor.Properties;
 using Resto.Front.Api.MineNor.Services;
 using Xunit;
 
@@ -24,6 +27,7 @@ namespace Resto.Front.Api.MineNor.Tests
 
         public Till()
         {
+            ApplyConfig();
             Host.Output = null;
             Host.Install(Log);
             var guestService = new GuestService(Host, Log);
@@ -32,6 +36,17 @@ namespace Resto.Front.Api.MineNor.Tests
             Handler = new MessageHandler(Log, reservationService, paymentService, guestService,
                 text => { lock (Sent) Sent.Add(text); return Task.CompletedTask; },
                 text => { lock (Sent) Sent.Add(text); });
+        }
+
+        /// <summary>
+        /// Mono's settings provider reads the entry program's config (the test host's), not this
+        /// assembly's .dll.config that .NET Framework gives the test domain: apply its plug-in section.
+        /// </summary>
+        public static void ApplyConfig()
+        {
+            var section = (ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/Resto.Front.Api.MineNor.Properties.Settings");
+            foreach (SettingElement setting in section.Settings)
+                Settings.Default[setting.Name] = Convert.ChangeType(setting.Value.ValueXml.InnerText, Settings.Default.Properties[setting.Name].PropertyType);
         }
 
         /// <summary>Hands one request to the handler and returns the reply it sends.</summary>

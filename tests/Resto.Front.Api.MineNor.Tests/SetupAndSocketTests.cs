@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Resto.Front.Api.MineNor.Properties;
+using Xunit;
+
+namespace Resto.Front.Api.MineNor.Tests
+{
+    public class SetupAndSocketTests : IClassFixture<OrderingService>
+    {
+        private readonly OrderingService _service;
+
+        public SetupAndSocketTests(OrderingService service) => _service = service;
+
+        private static string Token()
+        {
+            var response = YandexEdaClient.Connect(OrderingService.Code, Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), out var error);
+            Assert.Null(error);
+            return response.access_token;
+        }
+
+        [Fact]
+        public void SetupExchangesTheCodeForSettingsTokenAndHash()
+        {
+            var connected = YandexEdaClient.Connect(OrderingService.Code, Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), out var error);
+
+            Assert.Null(error);
+            Assert.Equal("pos-001", connected.settings["pos_id"]);
+            Assert.False(string.IsNullOrEmpty(connected.access_token));
+            Assert.False(string.IsNullOrEmpty(connected.hash));
+
+            var again = YandexEdaClient.GetSettings(connected.access_token, "pos-001", out var status, out var text);
+            Assert.Null(status);
+            Assert.Equal(string.Empty, text);
+            Assert.Equal(connected.settings, again.settings);
+            Assert.Equal(connected.hash, again.hash);
+        }
+
+        [Fact]
+        public void SetupRefusesAWrongCodeAndAnUnknownToken()
+        {
+            Assert.Null(YandexEdaClient.Connect("wrong", Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), out var error));
+            Assert.Equal(HttpStatusCode.Unauthorized, error);
+
+            Assert.Null(YandexEdaClient.GetSettings("unknown", "pos-001", out var status, out var text));
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+            Assert.NotEmpty(text);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SocketAnswersARequestTypedIntoTheService(bool native)
+        {
+            var till = new Till();
+            Settings.Default["use_native_websocket"] = native;
+            var mark = _service.Mark();
+            // As MineNor.ConnectToWebsocket makes it.
+            using (var socket = new YandexSocket(Settings.Default.server, Settings.Default.pos_id, till.Host.Restaurant.IikoUid, Token(), till.Log))
+            {
+                try
+                {
+                    Assert.True(socket.InitAsync().GetAwaiter().GetResult());
+                    Assert.NotNull(_service.WaitFor(mark, line => line.StartsWith("connected:")));
+
+                    _service.Type("{\"message_uuid\":\"hall-" + native + "\",\"headers\":{\"X-API-Version\":\"2.0\",\"method\":\"get_hall_plan\"}}");
+
+                    var reply = _service.WaitFor(mark, line => line.StartsWith("<- ") && line.Contains("hall-" + native));
+                    Assert.NotNull(reply);
+                    var json = JObject.Parse(reply.Substring(3));
+                    Assert.Equal("response", (string)json["type"]);
+                    Assert.Equal(200, (int)json["headers"]["code"]);
+                    Assert.Equal(5, json["body"]["sections"][0]["tables"].Count());
+                }
+                finally
+                {
+                    Settings.Default["use_native_websocket"] = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void SocketWithAWrongTokenIsRefused()
+        {
+            var till = new Till();
+            var mark = _service.Mark();
+            using (var socket = new YandexSocket(Settings.Default.server, Settings.Default.pos_id, till.Host.Restaurant.IikoUid, "wrong", till.Log))
+            {
+                socket.InitAsync().GetAwaiter().GetResult();
+
+                Assert.Contains(till.Host.Messages, m => m.Contains("Соединение не установлено"));
+                Assert.Null(_service.WaitFor(mark, line => line.StartsWith("connected:"), 2));
+            }
+        }
+    }
+}
