@@ -813,6 +813,8 @@ namespace Resto.Front.Api.MineNor
 
                 _paymentService.RemoveFiscalizationContext(orderForDelete.Id);
             }
+            if (response.headers.status == "failure")
+                return;
             response.headers.status = "success";
             response.headers.code = 200;
             response.body = new { order = orders.Select(o => OrderConverter.ConvertToYandexOrder(PluginContext.Operations.GetOrderById(o.Id))) };
@@ -1118,7 +1120,7 @@ namespace Resto.Front.Api.MineNor
                                 result_sum = item.ResultSum,
                                 description = item.Product?.Description,
                                 quantity = item.Amount,
-                                price = item.ResultSum,
+                                price = item.ResultSum / item.Amount,
                                 base_price = item.Price,
                                 discount = item.Price - item.ResultSum / item.Amount,
                                 guest_name = item.Guest?.Name,

@@ -503,6 +503,8 @@ namespace Resto.Front.Api.MineNor
         public static Guid? editingOrderId = null;
         public void OnNext(EntityChangedEventArgs<IOrder> value)
         {
+            // A changed order may take its parked parent link now.
+            ExternalDataHelper.WritePendingExternalData(value.Entity.Id);
 			if (_socket == null) return;
             try
             {

@@ -6,6 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Brd;
@@ -47,6 +49,8 @@ namespace Resto.Front.Api.Host
         private readonly Subject<EntityChangedEventArgs<IReserve>> _reserveChanged = new Subject<EntityChangedEventArgs<IReserve>>();
         private readonly Subject<IScreen> _screenChanged = new Subject<IScreen>();
         private readonly Subject<ICafeSession> _cafeSessionOpening = new Subject<ICafeSession>();
+        /// <summary>Notifications reach the plug-in in order on the host's own thread, not inside the operation that caused them.</summary>
+        private readonly IScheduler _notificationThread = new EventLoopScheduler(start => new System.Threading.Thread(start) { IsBackground = true, Name = "host notifications" });
         private int _nextOrderNumber = 1;
         private int _nextChequeNumber = 1;
 
@@ -104,7 +108,7 @@ namespace Resto.Front.Api.Host
                 new Product { Number = "301", Name = "Обслуживание", Price = 100m, Type = ProductType.Service, CookingPlaceType = kitchen },
                 sourCream,
             });
-            host.PaymentTypes.Add(new PaymentType { Name = "YandexEda" });
+            host.PaymentTypes.Add(new PaymentType { Id = new Guid("5e1f0000-0000-0000-0000-00000000eda0"), Name = "YandexEda" });
             host.PaymentTypes.Add(new PaymentType { Name = "Наличные" });
             host.Users.Add(new User { Name = "Кассир", Pin = pin, CellPhone = "+70000000000" });
             return host;
@@ -120,11 +124,11 @@ namespace Resto.Front.Api.Host
         }
 
         #region Notifications
-        public IObservable<(IOrder order, Guid[] splitOrderIds, IUser user)> OrderSplittedByCashRegisters => _orderSplit;
-        public IObservable<EntityChangedEventArgs<IOrder>> OrderChanged => _orderChanged;
-        public IObservable<EntityChangedEventArgs<IReserve>> ReserveChanged => _reserveChanged;
-        public IObservable<IScreen> ScreenChanged => _screenChanged;
-        public IObservable<ICafeSession> CafeSessionOpening => _cafeSessionOpening;
+        public IObservable<(IOrder order, Guid[] splitOrderIds, IUser user)> OrderSplittedByCashRegisters => _orderSplit.ObserveOn(_notificationThread);
+        public IObservable<EntityChangedEventArgs<IOrder>> OrderChanged => _orderChanged.ObserveOn(_notificationThread);
+        public IObservable<EntityChangedEventArgs<IReserve>> ReserveChanged => _reserveChanged.ObserveOn(_notificationThread);
+        public IObservable<IScreen> ScreenChanged => _screenChanged.ObserveOn(_notificationThread);
+        public IObservable<ICafeSession> CafeSessionOpening => _cafeSessionOpening.ObserveOn(_notificationThread);
 
         private void Changed(Order order, EntityEventType type) => _orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order, type));
         private void Changed(Reserve reserve, EntityEventType type) => _reserveChanged.OnNext(new EntityChangedEventArgs<IReserve>(reserve, type));

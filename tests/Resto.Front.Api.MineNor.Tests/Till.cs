@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Host;
 using Resto.Front.Api.MineNor.Helpers;
@@ -54,7 +56,35 @@ namespace Resto.Front.Api.MineNor.Tests
         {
             var before = Sent.Count;
             Handler.HandleMessageAsync(request).GetAwaiter().GetResult();
-            return JObject.Parse(Sent.Skip(before).Single());
+            lock (Sent)
+                return Sent.Skip(before).Select(JObject.Parse).Single(m => (string)m["type"] == "response");
+        }
+
+        /// <summary>A request of the ordering service, as it comes over the socket.</summary>
+        public static string Request(string method, string version = "2.0", object args = null, object body = null, object data = null, object filters = null, string uuid = null) =>
+            JsonConvert.SerializeObject(new
+            {
+                message_uuid = uuid ?? Guid.NewGuid().ToString(),
+                headers = new Dictionary<string, object> { ["X-API-Version"] = version, ["method"] = method, ["args"] = args },
+                body,
+                data,
+                filters,
+            }, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+
+        /// <summary>The first message the plug-in sent by itself with that method, waiting for it up to ten seconds.</summary>
+        public JObject Notification(string method)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                lock (Sent)
+                {
+                    var found = Sent.Select(JObject.Parse).FirstOrDefault(m => (string)m["method"] == method);
+                    if (found != null)
+                        return found;
+                }
+                Thread.Sleep(100);
+            }
+            return null;
         }
 
         public Order OrderAt(int table, params (string number, decimal amount)[] items)
