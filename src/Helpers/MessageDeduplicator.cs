@@ -88,12 +88,12 @@ namespace Resto.Front.Api.MineNor.Helpers
         }
 
         /// <summary>
-        /// Ключ дедупликации — каноническая проекция (method + args + data + body), без
+        /// Ключ дедупликации — каноническая проекция (method + args + data + body + filters), без
         /// message_id и TTL: повтор любого запроса с тем же содержимым ложится в один бакет.
         /// </summary>
         public static string ExtractDedupKey(string messageText)
         {
-            // The key is "method|args|data|body". Requests whose JSON differs only in property
+            // The key is "method|args|data|body|filters". Requests whose JSON differs only in property
             // order get different keys. Text without a method, or that fails to parse, is keyed by
             // its trimmed text, and null by an empty string.
             try
@@ -106,7 +106,8 @@ namespace Resto.Front.Api.MineNor.Helpers
                         method,
                         ToKeyPart(jmessage["headers"]?["args"]),
                         ToKeyPart(jmessage["data"]),
-                        ToKeyPart(jmessage["body"]));
+                        ToKeyPart(jmessage["body"]),
+                        ToKeyPart(jmessage["filters"]));
                 }
             }
             catch (Exception)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Host;
 using Resto.Front.Api.MineNor.Properties;
 using Xunit;
 
@@ -48,6 +49,16 @@ namespace Resto.Front.Api.MineNor.Tests
             Assert.NotEmpty(text);
         }
 
+        /// <summary>A socket made as MineNor.ConnectToWebsocket makes it, connected to the stand-in.</summary>
+        private YandexSocket Connected(Till till)
+        {
+            var mark = _service.Mark();
+            var socket = new YandexSocket(Settings.Default.server, Settings.Default.pos_id, till.Host.Restaurant.IikoUid, Token(), till.Log);
+            Assert.True(socket.InitAsync().GetAwaiter().GetResult());
+            Assert.NotNull(_service.WaitFor(mark, line => line.StartsWith("connected:")));
+            return socket;
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -55,15 +66,11 @@ namespace Resto.Front.Api.MineNor.Tests
         {
             var till = new Till();
             Settings.Default["use_native_websocket"] = native;
-            var mark = _service.Mark();
-            // As MineNor.ConnectToWebsocket makes it.
-            using (var socket = new YandexSocket(Settings.Default.server, Settings.Default.pos_id, till.Host.Restaurant.IikoUid, Token(), till.Log))
+            try
             {
-                try
+                using (Connected(till))
                 {
-                    Assert.True(socket.InitAsync().GetAwaiter().GetResult());
-                    Assert.NotNull(_service.WaitFor(mark, line => line.StartsWith("connected:")));
-
+                    var mark = _service.Mark();
                     _service.Type("{\"message_uuid\":\"hall-" + native + "\",\"headers\":{\"X-API-Version\":\"2.0\",\"method\":\"get_hall_plan\"}}");
 
                     var reply = _service.WaitFor(mark, line => line.StartsWith("<- ") && line.Contains("hall-" + native));
@@ -73,10 +80,36 @@ namespace Resto.Front.Api.MineNor.Tests
                     Assert.Equal(200, (int)json["headers"]["code"]);
                     Assert.Equal(5, json["body"]["sections"][0]["tables"].Count());
                 }
-                finally
-                {
-                    Settings.Default["use_native_websocket"] = true;
-                }
+            }
+            finally
+            {
+                Settings.Default["use_native_websocket"] = true;
+            }
+        }
+
+        [Fact]
+        public void NotificationsOfOrdersAndReservesGoToTheService()
+        {
+            var till = new Till();
+            var order = till.OrderAt(1, ("101", 1m));
+            var reserve = new Reserve { Order = order, TableList = order.TableList, EstimatedStartTime = new DateTime(2030, 1, 10, 19, 0, 0), GuestsCount = 2 };
+            order.ReserveId = reserve.Id;
+            till.Host.Reserves.Add(reserve);
+            using (var socket = Connected(till))
+            {
+                var mark = _service.Mark();
+
+                // As MineNor.OnNext hands the host's notifications on.
+                socket.Notification("create_reserve", order.Id, reserve.Id);
+                socket.Notification("close_order", order.Id);
+                socket.OrderChangedNotification(order.Id);
+
+                var created = JObject.Parse(_service.WaitFor(mark, line => line.Contains("\"create_reserve\"")).Substring(3));
+                Assert.Equal(reserve.Id, (Guid)created["response"]["reservationId"]);
+                Assert.Equal(order.Id, (Guid)created["response"]["orders"][0]["orderId"]);
+                Assert.Equal(2, (int)created["response"]["guestCount"]);
+                Assert.NotNull(_service.WaitFor(mark, line => line.Contains("\"close_order\"") && line.Contains(reserve.Id.ToString())));
+                Assert.NotNull(_service.WaitFor(mark, line => line.Contains("\"order_changed\"") && line.Contains(order.Id.ToString())));
             }
         }
 
