@@ -89,6 +89,21 @@ namespace Resto.Front.Api.MineNor.Tests
         }
 
         [Fact]
+        public void UpdateReservationChangesTheBanquetItems()
+        {
+            var banquet = Create(ReservationData(orders: new[] { new { items = new[] { new { number = "101", quantity = 2, modificators = new object[0] } } } }));
+
+            _till.Ask(Till.Request("update_reservation", data: new
+            {
+                reserve_id = banquet.Id,
+                orders = new[] { new { items = new[] { new { number = "101", quantity = 3, modificators = new object[0] }, new { number = "201", quantity = 1, modificators = new object[0] } } } },
+            }));
+
+            var items = banquet.Order.Items.OfType<ProductItem>().Select(i => (i.Product.Number, i.Amount));
+            Assert.Equal(new[] { ("101", 3m), ("201", 1m) }, items);
+        }
+
+        [Fact]
         public void UpdateReservationWithANewPhoneRecreatesTheReserve()
         {
             var reserve = Create(ReservationData());
