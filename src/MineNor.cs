@@ -349,7 +349,8 @@ namespace Resto.Front.Api.MineNor
         }
 
         /// <summary>
-        /// The terminal's own settings of the group: the application-scoped text settings.
+        /// What "GetSettings" answers another terminal of the group with: this terminal's
+        /// application-scoped text settings, by name, as SaveSettings takes them.
         /// </summary>
         private static Dictionary<string, string> SharedSettings() =>
             Properties.Settings.Default.Properties.Cast<System.Configuration.SettingsProperty>()
