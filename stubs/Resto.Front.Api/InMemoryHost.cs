@@ -27,12 +27,10 @@ namespace Resto.Front.Api.Host
 {
     public class ConsoleLog : ILog
     {
-        public List<string> Lines { get; } = new List<string>();
         public bool Echo { get; set; } = true;
 
         private void Write(string level, string message)
         {
-            lock (Lines) Lines.Add(level + " " + message);
             if (Echo) Console.WriteLine("[plugin " + level + "] " + message);
         }
 
