@@ -315,7 +315,7 @@ namespace Resto.Front.Api.Host
         private void DeletePayment(IPaymentItem paymentItem, IOrder order, bool external)
         {
             var o = Open(order);
-            var item = o.PaymentList.FirstOrDefault(p => p.Id == paymentItem.Id) ?? throw new EntityNotFoundException(paymentItem.Id, "Payment item not found");
+            var item = PaymentItemOf(o, paymentItem);
             if (item.IsProcessedExternally != external)
                 throw new ConstraintViolationException(external ? "Payment item is not external" : "External payment item must be deleted as external");
             if (item.Status == PaymentStatus.Processed)
@@ -324,10 +324,13 @@ namespace Resto.Front.Api.Host
             Changed(o, EntityEventType.Update);
         }
 
+        private static PaymentItem PaymentItemOf(Order order, IPaymentItem paymentItem) =>
+            order.PaymentList.FirstOrDefault(p => p.Id == paymentItem.Id) ?? throw new EntityNotFoundException(paymentItem.Id, "Payment item not found");
+
         public void ChangePaymentItemSum(decimal sum, decimal tips, decimal chequeSum, IPaymentItem paymentItem, IOrder order, ICredentials credentials)
         {
             var o = Open(order);
-            var item = o.PaymentList.FirstOrDefault(p => p.Id == paymentItem.Id) ?? throw new EntityNotFoundException(paymentItem.Id, "Payment item not found");
+            var item = PaymentItemOf(o, paymentItem);
             item.Sum = sum;
             Changed(o, EntityEventType.Update);
         }
