@@ -237,11 +237,16 @@ namespace Resto.Front.Api.Host
         /// <summary>Adds an order to the till, as a cashier would open one.</summary>
         public Order AddOrder(Order order)
         {
+            PutOrder(order);
+            Changed(order, EntityEventType.Insert);
+            return order;
+        }
+
+        private void PutOrder(Order order)
+        {
             order.Number = _nextOrderNumber++;
             order.LastChangedTerminalId = HostGroup?.MainTerminal?.Id;
             Orders.Add(order);
-            Changed(order, EntityEventType.Insert);
-            return order;
         }
 
         public string TryGetOrderExternalDataByKey(IOrder order, string key) =>
@@ -464,13 +469,12 @@ namespace Resto.Front.Api.Host
                 throw new ConstraintViolationException("No credentials");
             foreach (var change in session.Changes)
                 change(this);
+            session.NewOrders.ForEach(PutOrder);
+            Reserves.AddRange(session.NewReserves);
             foreach (var order in session.NewOrders)
-                AddOrder(order);
+                Changed(order, EntityEventType.Insert);
             foreach (var reserve in session.NewReserves)
-            {
-                Reserves.Add(reserve);
                 Changed(reserve, EntityEventType.Insert);
-            }
             foreach (var order in session.TouchedOrders.Except(session.NewOrders).Where(Orders.Contains))
                 Changed(order, EntityEventType.Update);
             foreach (var reserve in session.TouchedReserves.Except(session.NewReserves))

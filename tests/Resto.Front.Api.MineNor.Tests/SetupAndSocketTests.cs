@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
@@ -47,6 +48,20 @@ namespace Resto.Front.Api.MineNor.Tests
             Assert.Null(YandexEdaClient.GetSettings("unknown", "pos-001", out var status, out var text));
             Assert.Equal(HttpStatusCode.Unauthorized, status);
             Assert.NotEmpty(text);
+        }
+
+        [Fact]
+        public void SetupSendsItsSettingsToTheGroupsOtherTerminals()
+        {
+            var till = new Till();
+            till.Host.HostGroup.Terminals.Add(new Terminal());
+            var handed = new List<string>();
+            // As the other terminal's plug-in registers it; the main terminal is skipped, so one call.
+            till.Host.RegisterExternalOperation<string, string>("Resto.Front.Api.MineNor", "SetSettings", data => { handed.Add(data); return null; });
+
+            MineNor.SyncSettings(new Dictionary<string, string> { ["pos_id"] = "pos-002", ["ff_table"] = "5" });
+
+            Assert.Equal("{\"pos_id\":\"pos-002\",\"ff_table\":\"5\"}", Assert.Single(handed));
         }
 
         /// <summary>A socket made as MineNor.ConnectToWebsocket makes it, connected to the stand-in.</summary>
