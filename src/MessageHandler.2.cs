@@ -92,7 +92,8 @@ namespace Resto.Front.Api.MineNor
                 catch (OperationCanceledException)
                 {
                     _log.Info("Task canceled");
-
+                    // A canceled request is not answered.
+                    response = null;
                     return;
                 }
                 catch (EntityAlreadyInUseException)
@@ -463,6 +464,7 @@ namespace Resto.Front.Api.MineNor
                 catch (Exception ex)
                 {
                     _log.Error(ex.Message);
+                    throw;
                 }
             }
 
@@ -645,6 +647,7 @@ namespace Resto.Front.Api.MineNor
                 if (bodyToken == null)
                 {
                     _log.Warn($"Фискализация заказа {orderId}: body не заполнено");
+                    backgroundComment = "body не заполнено";
                     return;
                 }
 
@@ -653,6 +656,7 @@ namespace Resto.Front.Api.MineNor
                 if (paymentInfoToken == null)
                 {
                     _log.Warn($"Фискализация заказа {orderId}: payment_info не заполнено");
+                    backgroundComment = "payment_info не заполнено";
                     return;
                 }
 
@@ -688,14 +692,14 @@ namespace Resto.Front.Api.MineNor
             }
             finally
             {
-                if (paymentInfoForNotification != null)
+                if (paymentInfoForNotification != null || backgroundComment != null)
                 {
                     try
                     {
                         var notificationText = CreateFiskalizationRequest(
                             orderId,
                             fiscalizedResult,
-                            paymentInfoForNotification,
+                            paymentInfoForNotification ?? new FiscalNotificationPaymentInfo(),
                             backgroundComment);
 
                         _sendText(notificationText);
@@ -726,7 +730,7 @@ namespace Resto.Front.Api.MineNor
                     return;
                 }
 
-                ordersList.AddRange(childOrders.Select(x => PluginContext.Operations.TryGetOrderById(x)));
+                ordersList.AddRange(childOrders.Select(x => PluginContext.Operations.TryGetOrderById(x)).Where(x => x != null));
             }
             else
             {
@@ -789,6 +793,8 @@ namespace Resto.Front.Api.MineNor
                 }
             }
 
+            if (response.headers.status == "failure")
+                return;
             response.headers.status = "success";
             response.headers.code = 200;
             response.body = new { order = ordersList.Select(o => OrderConverter.ConvertToYandexOrder(PluginContext.Operations.GetOrderById(o.Id))) };
@@ -1095,7 +1101,7 @@ namespace Resto.Front.Api.MineNor
                                 plu = item.Product?.Number,
                                 name = item.Product?.Name,
                                 type = OrderItemHelper.GetItemType(item.Product),
-                                nds = item.ResultSum,
+                                nds = item.TaxPercent,
                                 description = item.Product?.Description,
                                 count = item.Amount,
                                 result_sum = item.ResultSum,

@@ -70,6 +70,7 @@ namespace Resto.Front.Api.MineNor
 
                 var response = CreateDefaultResponse(request);
                 var version = NormalizeVersion(request.headers.XAPIVersion);
+                var canceled = false;
 
                 try
                 {
@@ -100,7 +101,7 @@ namespace Resto.Front.Api.MineNor
                 catch (OperationCanceledException)
                 {
                     _log.Info("Task canceled");
-                    return;
+                    canceled = true;
                 }
                 catch (EntityAlreadyInUseException)
                 {
@@ -117,16 +118,20 @@ namespace Resto.Front.Api.MineNor
                 }
                 finally
                 {
-                    var responseString = JsonConvert.SerializeObject(response, new JsonSerializerSettings
+                    // A canceled request is neither answered nor cached.
+                    if (!canceled)
                     {
-                        NullValueHandling = NullValueHandling.Ignore
-                    });
+                        var responseString = JsonConvert.SerializeObject(response, new JsonSerializerSettings
+                        {
+                            NullValueHandling = NullValueHandling.Ignore
+                        });
 
-                    LogResponse(responseString);
+                        LogResponse(responseString);
 
-                    // Кэшируем до отправки — если WA шлёт дубль до завершения, второй получит ответ из кэша
-                    _deduplicator.StoreResponse(dedupKey, responseString);
-                    await _sendResponse(responseString);
+                        // Кэшируем до отправки — если WA шлёт дубль до завершения, второй получит ответ из кэша
+                        _deduplicator.StoreResponse(dedupKey, responseString);
+                        await _sendResponse(responseString);
+                    }
                 }
             }
             catch (Exception e)
@@ -497,6 +502,7 @@ namespace Resto.Front.Api.MineNor
                 catch (Exception e)
                 {
                     _log.Error(e.Message);
+                    throw;
                 }
             }
             response.body = OrderConverter.ConvertToYandexOrder(PluginContext.Operations.GetOrderById(order.Id));
@@ -686,6 +692,7 @@ namespace Resto.Front.Api.MineNor
                 if (bodyToken == null)
                 {
                     _log.Warn($"Фискализация заказа {orderId}: body не заполнено");
+                    errorMessage = "body не заполнено";
                     return;
                 }
                 var bodyObj = bodyToken as JObject ?? JObject.Parse(bodyToken.ToString());
@@ -693,6 +700,7 @@ namespace Resto.Front.Api.MineNor
                 if (paymentInfoToken == null)
                 {
                     _log.Warn($"Фискализация заказа {orderId}: payment_info не заполнено");
+                    errorMessage = "payment_info не заполнено";
                     return;
                 }
                 paymentInfo = paymentInfoToken.ToObject<FiscalNotificationPaymentInfo>();
@@ -727,11 +735,11 @@ namespace Resto.Front.Api.MineNor
             finally
             {
                 // Отправляем результат уведомлением check_fiscal
-                if (paymentInfo != null)
+                if (paymentInfo != null || errorMessage != null)
                 {
                     try
                     {
-                        var feedbackMsg = CreateFiskalizationRequest(orderId, fiskResult, paymentInfo, errorMessage);
+                        var feedbackMsg = CreateFiskalizationRequest(orderId, fiskResult, paymentInfo ?? new FiscalNotificationPaymentInfo(), errorMessage);
                         _sendText(feedbackMsg);
                     }
                     catch (Exception ex)
@@ -759,7 +767,7 @@ namespace Resto.Front.Api.MineNor
                     response.body = new { error = "Заказ не найден" };
                     return;
                 }
-                orders.AddRange(childOrders.Select(x => PluginContext.Operations.TryGetOrderById(x)));
+                orders.AddRange(childOrders.Select(x => PluginContext.Operations.TryGetOrderById(x)).Where(x => x != null));
             }
             else
             {

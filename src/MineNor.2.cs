@@ -108,6 +108,7 @@ namespace Resto.Front.Api.MineNor {
 
         void ConnectToWebsocket() {
             var token =  ReadToken();
+            _socket?.Dispose();
             _socket = new YandexSocket(server: Settings.Default.server, pos_id: Settings.Default.pos_id, rest_id: PluginContext.Operations.GetHostRestaurant().IikoUid, token);
             _socket.InitAsync().LogExceptions();
             subscriptions.Push(_socket);
@@ -182,8 +183,8 @@ namespace Resto.Front.Api.MineNor {
 
             ctx.Item1.ShowOkPopup("Яндекс.Еда настройка", "Настройки успешно получены\r\n\r\n" + JsonConvert.SerializeObject(connectResponse.settings));
 
-            // Opens another socket on each successful run; the new one is pushed onto
-            // subscriptions and disposed with the plugin.
+            // Each successful run closes the previous socket and opens another; the new one is
+            // pushed onto subscriptions and disposed with the plugin.
             this.ConnectToWebsocket();
         }
 
@@ -255,7 +256,7 @@ namespace Resto.Front.Api.MineNor {
             if (!settings.Any()) return;
 
             foreach (var pair in settings) {
-                var previousValue = Settings.Default[pair.Key].ToString();
+                var previousValue = Settings.Default[pair.Key];
                 // Each pair is saved on its own, so one value that cannot be converted is reverted
                 // and logged while the rest are still kept.
                 try {
@@ -394,11 +395,12 @@ namespace Resto.Front.Api.MineNor {
 
         public void Dispose() {
             // Subscriptions are disposed in reverse order of creation, the socket included.
-            while (subscriptions.Count > 0)
+            while (subscriptions?.Count > 0)
                 subscriptions.Pop().Dispose();
 
-            // Assumes Application.Current exists, whether created by InitializeUiDispatcher or
-            // already present in the host.
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+
+            // Shuts down only the Application that InitializeUiDispatcher created, not the host's.
             ShutdownUiDispatcher();
             timer?.Dispose();
             closed_reserves.Clear();
@@ -419,12 +421,14 @@ namespace Resto.Front.Api.MineNor {
                     if (value.Entity.Status == OrderStatus.Closed) {
                         // Closed orders can raise several Updated events; this list makes sure
                         // close_order is sent once per order id while the entry lives in the list.
-                        if (closed_orders.Any(x => x.Item1 == value.Entity.Id)) {
-                            PluginContext.Log.Info($"Уже обрабатывали закрытие заказа {value.Entity.Id}, пропускаем");
-                            return;
+                        lock (monitor_lock_object) {
+                            if (closed_orders.Any(x => x.Item1 == value.Entity.Id)) {
+                                PluginContext.Log.Info($"Уже обрабатывали закрытие заказа {value.Entity.Id}, пропускаем");
+                                return;
+                            }
+
+                            closed_orders.Add((value.Entity.Id, DateTime.Now));
                         }
-                        
-                        closed_orders.Add((value.Entity.Id, DateTime.Now));
                         PluginContext.Log.Info($"Оповещаем о закрытии заказа {value.Entity.Id}");
                         this._socket.Notification("close_order", value.Entity.Id);
                     } else {
@@ -454,12 +458,14 @@ namespace Resto.Front.Api.MineNor {
                         // Same once-only rule for reserves: Cancelled and Deleted both count as
                         // closing, so a reserve moving from one to the other sends close_reserve
                         // only once.
-                        if (closed_reserves.Any(x => x.Item1 == value.Entity.Id)) {
-                            PluginContext.Log.Info($"Уже обрабатывали закрытие брони {value.Entity.Id}, пропускаем");
-                            return;
+                        lock (monitor_lock_object) {
+                            if (closed_reserves.Any(x => x.Item1 == value.Entity.Id)) {
+                                PluginContext.Log.Info($"Уже обрабатывали закрытие брони {value.Entity.Id}, пропускаем");
+                                return;
+                            }
+
+                            closed_reserves.Add((value.Entity.Id, DateTime.Now));
                         }
-                        
-                        closed_reserves.Add((value.Entity.Id, DateTime.Now));
                         this._socket.Notification("close_reserve", value.Entity.Order?.Id, value.Entity.Id);
                     } else {
                         this._socket.Notification("update_reserve", value.Entity.Order?.Id, value.Entity.Id);
@@ -542,10 +548,18 @@ namespace Resto.Front.Api.MineNor {
                 // Blocks the constructor until Startup has fired, so Application.Current and its
                 // dispatcher exist before any popup or dialog is shown.
                 uiThreadStartedSignal.WaitOne();
+                uiDispatcherCreated = true;
             }
         }
-        
+
+        private static bool uiDispatcherCreated;
+
         private static void ShutdownUiDispatcher() {
+            if (!uiDispatcherCreated) {
+                return;
+            }
+
+            uiDispatcherCreated = false;
             Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
     }

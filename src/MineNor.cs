@@ -91,10 +91,11 @@ namespace Resto.Front.Api.MineNor
         /// </summary>
         public void Dispose()
         {
-            while (subscriptions.Count > 0)
+            while (subscriptions?.Count > 0)
             {
                 subscriptions.Pop()?.Dispose();
             }
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             ShutdownUiDispatcher();
             timer?.Dispose();
             timer = null;
@@ -195,14 +196,15 @@ namespace Resto.Front.Api.MineNor
         {
             // Null if the token cannot be read; the socket still gets it.
             string tokenStr = ReadToken();
+            _socket?.Dispose();
             _socket = new YandexSocket(Properties.Settings.Default.server, Properties.Settings.Default.pos_id,
                 PluginContext.Operations.GetHostRestaurant().IikoUid,
                 tokenStr,
                 PluginContext.Log);
             // Not awaited; failures are only logged.
             _socket.InitAsync().LogExceptions();
-            // Each call makes and registers a new socket. It is disposed with the plugin, and
-            // _socket refers to the latest one.
+            // Each call closes the previous socket and registers a new one, disposed with the
+            // plugin; _socket refers to the latest one.
             subscriptions.Push(_socket);
         }
 
@@ -258,6 +260,8 @@ namespace Resto.Front.Api.MineNor
                             Properties.Settings.Default.api_key = string.Empty;
                             Properties.Settings.Default.Save();
                             Configure(ctx, out var errorCode_, out error, out connectResponse, out var cancel);
+                            if (cancel)
+                                return;
                             break;
                         default:
                             return;
@@ -368,7 +372,7 @@ namespace Resto.Front.Api.MineNor
                 return;
             foreach (var item in settings)
             {
-                var oldValue = Properties.Settings.Default[item.Key].ToString();
+                var oldValue = Properties.Settings.Default[item.Key];
                 try
                 {
                     Properties.Settings.Default[item.Key] = item.Value;
@@ -623,6 +627,11 @@ namespace Resto.Front.Api.MineNor
         }
 
         /// <summary>
+        /// Set when InitializeUiDispatcher created the Application, so that only that one is shut down.
+        /// </summary>
+        private static bool uiDispatcherCreated;
+
+        /// <summary>
         /// Creates a WPF Application on its own STA thread only when the host has none. Waits for
         /// Startup so Application.Current is set before returning.
         /// </summary>
@@ -650,11 +659,16 @@ namespace Resto.Front.Api.MineNor
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                uiDispatcherCreated = true;
             }
         }
 
         private static void ShutdownUiDispatcher()
         {
+            // The host's own Application is left running.
+            if (!uiDispatcherCreated)
+                return;
+            uiDispatcherCreated = false;
             // Asynchronous: returns before the dispatcher has stopped.
             Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }

@@ -134,7 +134,7 @@ namespace Resto.Front.Api.MineNor
                         {
                             if (mod.Quantity > 0)
                             {
-                                var existedModificator = orderItem.AssignedModifiers.FirstOrDefault(x => x.Id == new Guid(mod.Id));
+                                var existedModificator = orderItem.AssignedModifiers.FirstOrDefault(x => x.Product.Id == new Guid(mod.Id));
                                 editSession.ChangeOrderModifierItemAmount(mod.Quantity, order, orderItem, existedModificator);
                             }
                         }
@@ -165,7 +165,8 @@ namespace Resto.Front.Api.MineNor
 
                 var orderItemDelete = order.Items.OfType<IOrderProductItem>().FirstOrDefault(x => x.Product.Number == item.Number);
 
-                editSession.DeleteOrderItem(order, orderItemDelete);
+                if (orderItemDelete != null)
+                    editSession.DeleteOrderItem(order, orderItemDelete);
             }
 
 

@@ -200,7 +200,7 @@ namespace Resto.Front.Api.MineNor
                     && x.Tables.Select(y => y.Id).Intersect(tablesIds).Count() > 0
                     && (
                             (x.EstimatedStartTime <= startDate && startDate < x.EstimatedStartTime.Add(x.Duration))
-                            || (x.EstimatedStartTime <= endDate && endDate < x.EstimatedStartTime.Add(x.Duration))
+                            || (x.EstimatedStartTime < endDate && endDate < x.EstimatedStartTime.Add(x.Duration))
                             || (x.EstimatedStartTime > startDate && x.EstimatedStartTime.Add(x.Duration) <= endDate)
                         )
             );
@@ -274,11 +274,11 @@ namespace Resto.Front.Api.MineNor
                             {
                                 prod_id = i.Product.Number,
                                 amount = i.Amount,
-                                modifiers = i.Product.GetSimpleModifiers(null)
+                                modifiers = i.AssignedModifiers
                                 .Select(mod => new
                                 {
                                     prod_id = mod.Product.Id,
-                                    amount = mod.DefaultAmount
+                                    amount = mod.Amount
                                 }).ToArray()
                             }).ToArray()
                         }
@@ -287,9 +287,9 @@ namespace Resto.Front.Api.MineNor
                     {
                         phones = reserve?.Client?.Phones,
                         name = reserve?.Client?.Name,
-                        bithdate = reserve?.Client?.BirthDate?.ToString("yyyy-MM-dd"),
+                        birthdate = reserve?.Client?.BirthDate?.ToString("yyyy-MM-dd"),
                         gender = reserve?.Client?.Gender,
-                        receives_promo_notifications = reserve?.Client?.ReceivesLoyaltySystemNotifications
+                        receives_promo_notifications = reserve?.Client?.ReceivesPromotionalNotifications
                     }
                 }
             };

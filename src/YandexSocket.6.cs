@@ -161,6 +161,7 @@ namespace Resto.Front.Api.MineNor
                                                 catch (Exception e)
                                                 {
                                                     PluginContext.Log.Error(e.Message);
+                                                    throw;
                                                 }
                                             }
 
@@ -292,7 +293,7 @@ namespace Resto.Front.Api.MineNor
 
                                             response.body = new
                                             {
-                                                order = ConvertToYandexOrder(order)
+                                                order = ConvertToYandexOrder(PluginContext.Operations.GetOrderById(order.Id))
                                             };
                                         }
                                         break;
@@ -576,7 +577,7 @@ namespace Resto.Front.Api.MineNor
                                                         tableId = x.Table?.Id,                      //ID стола в схеме
                                                         tableNumber = x.Table?.Number,              //номер стола
                                                         reservationId = x.Reserve?.Id,              //ID брони
-                                                        type = x.Order?.ReserveId == null ? (ReservationType?)null : (x.Reserve.IsBanquet ? ReservationType.Banquet : ReservationType.Reserve),
+                                                        type = x.Reserve == null ? (ReservationType?)null : (x.Reserve.IsBanquet ? ReservationType.Banquet : ReservationType.Reserve),
                                                         datetime = x.Reserve?.EstimatedStartTime.FormatIsoDateTimeWithOffset(MineNor.offset),//дата/время начала брони в формате ISO «2023-03-24T12:00:00±03:00»
                                                         date = x.Reserve?.EstimatedStartTime.ToString("yyyy-MM-dd"),//дата таймслота «2023-03-24»
                                                         time = x.Reserve?.EstimatedStartTime.FormatIsoTimeWithOffset(MineNor.offset),        //время таймслота в формате ISO «12:00:00±03:00»
@@ -713,7 +714,7 @@ namespace Resto.Front.Api.MineNor
                                                                 modifiers = x.AssignedModifiers?.Select(m => new { dishModificatorId = m.Id, quantity = m.Amount }).ToArray() ?? []
                                                             }).ToArray() ?? [],
                                                             guestId = editedReserve.Client?.Name,
-                                                            phoneNumber = editedReserve.Client?.Phones.FirstOrDefault(x => x.IsMain).Value
+                                                            phoneNumber = editedReserve.Client?.Phones.FirstOrDefault(x => x.IsMain)?.Value
                                                         }
                                                     }
                                                 },

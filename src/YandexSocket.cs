@@ -221,7 +221,7 @@ namespace Resto.Front.Api.MineNor
         /// <summary>
         /// Blocks the calling thread. Cancellation is checked once per 30 s pass, so stopping can
         /// take up to 30 s and surfaces as OperationCanceledException. All other errors are
-        /// swallowed.
+        /// swallowed, and the pass still waits its 30 s.
         /// </summary>
         public void Ping(CancellationToken token)
         {
@@ -235,11 +235,11 @@ namespace Resto.Front.Api.MineNor
                         _ = this.ws.ConnectAsync(new Uri($"{this.server}?pos_id={this.pos_id}&license_uid={this.license_id}"),
                             source.Token);
                     }
-                    Thread.Sleep(30000);
                 }
                 catch
                 {
                 }
+                Thread.Sleep(30000);
             }
         }
 
@@ -255,11 +255,11 @@ namespace Resto.Front.Api.MineNor
                         _ = this.ws_native.ConnectAsync(new Uri($"{this.server}?pos_id={this.pos_id}&license_uid={this.license_id}"),
                             source.Token);
                     }
-                    Thread.Sleep(30000);
                 }
                 catch
                 {
                 }
+                Thread.Sleep(30000);
             }
         }
 
@@ -366,8 +366,9 @@ namespace Resto.Front.Api.MineNor
                     }
                     else if (result.MessageType == WebSocketMessageType.Close)
                     {
+                        // The socket is no longer open, so the next pass reconnects.
                         PluginContext.Log.Info("Server closed connection");
-                        break;
+                        continue;
                     }
                 }
                 catch (OperationCanceledException)

@@ -48,7 +48,7 @@ public class PaymentService : IPaymentService, IDisposable
 
             // A null order means the request targets split children listed by id. Each child not
             // yet fiscalized gets a cheque for the amount stored in the fiscalization context
-            // under its id.
+            // under its id, or for zero when a child got no amount and so has no entry.
             if (order == null)
             {
                 var ordersResult = new List<SplitChild>();
@@ -62,7 +62,7 @@ public class PaymentService : IPaymentService, IDisposable
 
                         var checkResult = PluginContext.Operations.NeedToSplitOrderBeforePayment(o);
 
-                        TryPrintFiscalChequeForSplitOrder(o, checkResult, paymentType, orderPaymentInfo.Amount, ref orderResult);
+                        TryPrintFiscalChequeForSplitOrder(o, checkResult, paymentType, orderPaymentInfo?.Amount ?? 0, ref orderResult);
                         ordersResult.Add(orderResult);
                     }
                     else
@@ -108,6 +108,10 @@ public class PaymentService : IPaymentService, IDisposable
                 if (order.IsFiscalizedBeforePayment && (order.Status != OrderStatus.New || order.ResultSum == data.Amount))
                 {
                     HandleAlreadyFiscalized(data, order, paymentType);
+                    fiskalizationResults.order_uuid = order.Id.ToString();
+                    fiskalizationResults.fiscalized = true;
+                    fiskalizationResults.comment = "Заказ уже фискализован";
+                    fiskalizationResults.payment_info = paymentInfo;
                     BuildOrdersResponse(order.Id);
                     return;
                 }
@@ -175,6 +179,7 @@ public class PaymentService : IPaymentService, IDisposable
         };
 
         var ordersResult = new List<SplitChild>();
+        var unallocatedAmount = data.Amount;
 
         foreach (var splittedOrder in splittedOrders)
         {
@@ -190,7 +195,7 @@ public class PaymentService : IPaymentService, IDisposable
                 // Each child takes the smaller of what is still unallocated from the request and
                 // its own unpaid remainder. For example, 1000 against children of 600 and 500 with
                 // no payments gives 600, then 400.
-                var orderPaymentSum = Math.Min(data.Amount, currentOrder.ResultSum - paymentsSum);
+                var orderPaymentSum = Math.Min(unallocatedAmount, currentOrder.ResultSum - paymentsSum);
 
                 var paymentInfoOrder = new FiscalNotificationPaymentInfo()
                 {
@@ -211,15 +216,15 @@ public class PaymentService : IPaymentService, IDisposable
                     AddPaymentItemByPaymentType(request, checkResult, currentOrder, orderPaymentSum);
                 }
 
-                // The amount is reduced in place so the next child only sees what is left. After
-                // the loop it holds any excess that no child could absorb.
-                data.Amount -= orderPaymentSum;
+                // The next child only sees what is left. The request's payment info, which is also
+                // the parent's fiscalization context, keeps its amount.
+                unallocatedAmount -= orderPaymentSum;
 
                 currentOrder = _operations.GetOrderById(currentOrder.Id);
                 var paymentsSumAgain = currentOrder.Payments.Sum(a => a.Sum);
 
                 // A cheque is attempted only for a child that is now fully covered. In the example
-                // above the second child ends at 400 of 500, so it is left out of the result list.
+                // above the second child ends at 400 of 500, so it is reported as not fiscalized.
                 if (paymentsSumAgain >= currentOrder.ResultSum)
                 {
                     var orderResult = new SplitChild();
@@ -229,6 +234,7 @@ public class PaymentService : IPaymentService, IDisposable
                 else
                 {
                     _log.Info($"Skip PayOrder. Payments.Sum: {paymentsSumAgain}");
+                    ordersResult.Add(new SplitChild { OrderUuid = currentOrder.Id.ToString(), Fiscalized = false, Amount = orderPaymentSum, Comment = "Частичная оплата, фискализация только после полной оплаты" });
                 }
             }
             catch (Exception ex)
@@ -361,18 +367,23 @@ public class PaymentService : IPaymentService, IDisposable
         catch (PaymentActionFailedException ex)
         {
             _log.Info("Во время фискализации произошла ошибка: " + ex.Details);
-            // Only a message containing "failed" marks the attempt unsuccessful and removes this
-            // service's payments. Other payment failures, including "is not available", leave
-            // isSuccess true and the comment empty.
+            // A message containing "failed" also removes this service's payments. Only "is not
+            // available" (the payment type needs no cheque) leaves isSuccess true and the comment
+            // empty; any other failure is reported with its message.
             if (ex.Message.Contains("failed"))
             {
                 isSuccess = false;
                 ClearYandexPayments(_operations.GetOrderById(order.Id), paymentType);
                 comment = "Проверьте доступность фискального регистратора";
             }
-            if (ex.Message.Contains("is not available"))
+            else if (ex.Message.Contains("is not available"))
             {
                 _log.Info("Тип оплаты не нужно фискализировать");
+            }
+            else
+            {
+                isSuccess = false;
+                comment = ex.Message;
             }
         }
         catch (NotAvailableException ex)
@@ -642,7 +653,7 @@ public class PaymentService : IPaymentService, IDisposable
         }
         else
         {
-            SetRegularPayment(data, orderId, order, paymentsSum, canAddPayment);
+            SetRegularPayment(data, orderId, paymentType, order, paymentsSum, canAddPayment);
         }
     }
 
@@ -678,7 +689,7 @@ public class PaymentService : IPaymentService, IDisposable
         }
     }
 
-    private void SetRegularPayment(FiscalNotificationPaymentInfo data, Guid orderId,
+    private void SetRegularPayment(FiscalNotificationPaymentInfo data, Guid orderId, IPaymentType paymentType,
             IOrder order, decimal existingPaymentsSum, bool canAddPayment)
     {
         if (canAddPayment)
@@ -687,7 +698,7 @@ public class PaymentService : IPaymentService, IDisposable
             _operations.AddPaymentItem(
                 amount: data.Amount,
                 externalData: YandexSocket.AdditionalData,
-                paymentType: MineNor.PaymentType,
+                paymentType: paymentType,
                 order: _operations.GetOrderById(orderId),
                 userIdentity: CredentialsHelper.GetCredentials());
 
@@ -696,7 +707,7 @@ public class PaymentService : IPaymentService, IDisposable
                 NotifyPartialPayment(order, data.Amount);
             }
         }
-        else if (order.Payments.Any(x => x.Type.Id == MineNor.PaymentType?.Id && x.Sum == data.Amount))
+        else if (order.Payments.Any(x => x.Type.Id == paymentType.Id && x.Sum == data.Amount))
         {
             _log.Info($"Skip AddPaymentItem amount=" + data.Amount);
             LogPayments(order);
@@ -903,14 +914,14 @@ public class PaymentService : IPaymentService, IDisposable
 
                 ValidateOrderState(ref paymentInfoData, request.message_uuid, true, paymentType, ref ord);
 
-                // A zero-total child is closed here but is not skipped. The checks below still run
-                // for it in the same iteration.
+                // A zero-total child is closed here, and the checks below are skipped for it.
                 if (ord.ResultSum == 0)
                 {
                     _log.Info($"Нулевая стоимость заказа {ord.Id}");
 
                     PayOrder(ord, request.message_uuid);
                     MineNor.fiscalizationContext.TryRemove(ord.Id, out _);
+                    continue;
                 }
 
                 _log.Info($"Check order {ord.Id}, number={ord.Number}, fiscal state={ord.IsFiscalizedBeforePayment}");
@@ -1117,7 +1128,7 @@ public class PaymentService : IPaymentService, IDisposable
             response.body = new Models.Order<List<Models.Order>, string>(
                 new List<Models.Order>
                 {
-                    OrderConverter.ConvertToYandexOrder(_operations.GetOrderById(order.Id), null, checkResult.PointOfSale.Name)
+                    OrderConverter.ConvertToYandexOrder(_operations.GetOrderById(order.Id), null, checkResult.PointOfSale?.Name)
                 },
                 "");
         }

@@ -244,11 +244,11 @@ namespace Resto.Front.Api.MineNor.Services
                                 {
                                     number = i.Product.Number,
                                     quantity = i.Amount,
-                                    modificators = i.Product.GetSimpleModifiers(null)
+                                    modificators = i.AssignedModifiers
                                         .Select(mod => new
                                         {
                                             id = mod.Product.Id,
-                                            quantity = mod.DefaultAmount
+                                            quantity = mod.Amount
                                         }).ToArray()
                                 }).ToArray()
                         }
@@ -259,7 +259,7 @@ namespace Resto.Front.Api.MineNor.Services
                         name = reserve?.Client?.Name,
                         birthday = reserve?.Client?.BirthDate?.ToString("yyyy-MM-dd"),
                         gender = reserve?.Client?.Gender,
-                        consent_pd = reserve?.Client?.ReceivesLoyaltySystemNotifications
+                        consent_pd = reserve?.Client?.ReceivesPromotionalNotifications
                     }
                 }
             };
@@ -294,8 +294,8 @@ namespace Resto.Front.Api.MineNor.Services
                     && (x.CancelReason == null || x.Status != ReserveStatus.Closed)
                     && x.Tables.Select(y => y.Id).Intersect(tablesIds).Count() > 0
                     && (x.EstimatedStartTime <= startDate && startDate < x.EstimatedStartTime + x.Duration
-                        || x.EstimatedStartTime <= endDate && endDate < x.EstimatedStartTime + x.Duration
-                        || x.EstimatedStartTime > startDate && x.EstimatedStartTime + x.Duration < endDate))
+                        || x.EstimatedStartTime < endDate && endDate < x.EstimatedStartTime + x.Duration
+                        || x.EstimatedStartTime > startDate && x.EstimatedStartTime + x.Duration <= endDate))
                 .ToList()
                 .Any();
 
@@ -441,7 +441,7 @@ namespace Resto.Front.Api.MineNor.Services
                 reserve = _operations.GetReserveById(reserveId);
             }
 
-            if (!string.Equals(newClientInfo.Name, reserve.Client.Name, StringComparison.Ordinal))
+            if (!string.IsNullOrWhiteSpace(newClientInfo.Name) && !string.Equals(newClientInfo.Name, reserve.Client.Name, StringComparison.Ordinal))
                 editSession.ChangeClientName(newClientInfo.Name, reserve.Client);
             // Consent_pd drives both notification flags. Each one is changed only where it
             // differs, and a null Consent_pd leaves both untouched.
@@ -741,9 +741,9 @@ namespace Resto.Front.Api.MineNor.Services
             var clientUpdateNeedCancel = false;
             reserveId = reserve.Id;
 
+            CheckStatus(reserve);
             if (reserve.IsBanquet)
             {
-                CheckStatus(reserve);
                 if (data.Type == ReservationType.Reserve)
                 {
                     throw new Exception("Не допускается преобразование, Банкета в Резерв");
@@ -813,7 +813,7 @@ namespace Resto.Front.Api.MineNor.Services
             var estimationEndDate = estimationStartDate.AddMinutes(durationMinutes);
 
             // Валидируем обновленные данные
-            if (isTimeDiff || isDurationDiff)
+            if (isTimeDiff || isDurationDiff || data.TablesIds.Any())
             {
                 // New tables, if given, are checked in place of the current ones.
                 var tablesIds = data.TablesIds.Any()
@@ -881,7 +881,7 @@ namespace Resto.Front.Api.MineNor.Services
                                         Quantity = (int) x.Amount,
                                         Modificators = x.AssignedModifiers.Select(m => new Modificator
                                         {
-                                            Id = m?.Id.ToString(),
+                                            Id = m?.Product.Id.ToString(),
                                             Quantity = (int) m.Amount
                                         }).ToArray()
                                     }).ToArray()
@@ -892,20 +892,21 @@ namespace Resto.Front.Api.MineNor.Services
 
                 // The cancel happens before the replacement is created, so if the create fails the
                 // old reserve stays cancelled. CreateBanquet and CreateReserve return a failure
-                // object instead of throwing, and leave the out reserve null in that case.
+                // object instead of throwing, and leave the out reserve null in that case: the
+                // update then fails with that object's error.
                 _operations.CancelReserve(reserve, ReserveCancelReason.Other, GetCredentials());
 
                 // The kind of replacement depends on whether the old reserve had an order, not on
                 // its IsBanquet flag.
                 if (reservation.Orders.Any())
                 {
-                    CreateBanquet(reservation, out var banquet);
-                    reserveId = banquet.Id;
+                    var created = CreateBanquet(reservation, out var banquet);
+                    reserveId = banquet?.Id ?? throw new Exception(JObject.FromObject(created).SelectToken("headers.Error.Message")?.ToString());
                 }
                 else
                 {
-                    CreateReserve(reservation, out var r);
-                    reserveId = r.Id;
+                    var created = CreateReserve(reservation, out var r);
+                    reserveId = r?.Id ?? throw new Exception(JObject.FromObject(created).SelectToken("headers.Error.Message")?.ToString());
                 }
             }
         }
@@ -997,7 +998,7 @@ namespace Resto.Front.Api.MineNor.Services
                         {
                             if (mod.Quantity > 0)
                             {
-                                var existMod = existItem.AssignedModifiers.FirstOrDefault(x => x.Id == new Guid(mod.Id));
+                                var existMod = existItem.AssignedModifiers.FirstOrDefault(x => x.Product.Id == new Guid(mod.Id));
                                 editSession1.ChangeOrderModifierItemAmount(mod.Quantity, order,
                                     existItem, existMod);
                             }
