@@ -198,18 +198,18 @@ namespace Resto.Front.Api.MineNor
                         waitWindow.Closing += delegate { close = true; };
                     });
 
+                    // CurrentOrder and Paid are shared static state, so only one Pay can wait at a
+                    // time; a second concurrent Pay would reset Paid and take over CurrentOrder.
+                    // Paid is reset and the order set before the order is sent, so a quick
+                    // confirmation is neither missed nor cleared.
+                    FastFood.Paid = false;
+                    FastFood.CurrentOrder = order;
+
                     // The order is fetched again by id rather than using the passed order, and
                     // sent together with the terminal name; if sending throws, the wait loop is
                     // skipped and the payment fails.
                     YandexSocket.ConvertToYandexOrder(PluginContext.Operations.GetOrderById(order.Id), pointOfSale.Name);
 
-                    // CurrentOrder and Paid are shared static state, so only one Pay can wait at a
-                    // time; a second concurrent Pay would reset Paid and take over CurrentOrder.
-                    FastFood.CurrentOrder = order;
-                    // Paid is reset after the order is sent, so a confirmation for this order that
-                    // arrives before this line would be cleared and the loop would wait until the
-                    // window is closed.
-                    FastFood.Paid = false;
                     // Polls every 100 ms until the service flags the order paid or the cashier
                     // closes the wait window; this blocks the calling thread, so Pay must not be
                     // invoked on the UI dispatcher thread or the window's Closing handler could

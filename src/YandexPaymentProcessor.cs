@@ -108,9 +108,9 @@ namespace Resto.Front.Api.MineNor
                     var yandexOrder =
                         OrderConverter.ConvertToYandexOrder(PluginContext.Operations.GetOrderById(order.Id), null, pointOfSale.Name, null);
                     // Paid is reset before waiting so a true left from an earlier order cannot end
-                    // this wait at once.
-                    FastFood.CurrentOrder = order;
+                    // this wait at once, and before the order is set so its confirmation is kept.
                     FastFood.Paid = false;
+                    FastFood.CurrentOrder = order;
                     // There is no timeout. The loop ends only when another thread sets
                     // FastFood.Paid or the cashier closes the window. It polls every 100 ms.
                     while (!close)

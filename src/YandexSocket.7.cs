@@ -58,7 +58,12 @@ namespace Resto.Front.Api.MineNor
                 }
                 
                 if (ws_native != null)
-                    ws_native.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.Empty, "", source.Token).LogExceptions();
+                {
+                    if (ws_native.State == WebSocketState.Open || ws_native.State == WebSocketState.CloseReceived)
+                        ws_native.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.Empty, "", source.Token).LogExceptions();
+                    ws_native.Dispose();
+                    ws_native = null;
+                }
                 // Cancelling the token stops the receive loops and the ping loops, which check it
                 // on every pass.
                 source.Cancel();
@@ -87,6 +92,7 @@ namespace Resto.Front.Api.MineNor
             {
                 try
                 {
+                    ws_native?.Dispose();
                     ws_native = new System.Net.WebSockets.ClientWebSocket();
 
                     ws_native.Options.SetRequestHeader("Authorization", token);
@@ -121,6 +127,7 @@ namespace Resto.Front.Api.MineNor
             }
             try
             {
+                ws?.Dispose();
                 ws = new System.Net.WebSockets.Managed.ClientWebSocket();
                 
                 ws.Options.SetRequestHeader("Authorization", token);
@@ -167,12 +174,12 @@ namespace Resto.Front.Api.MineNor
                     if (ws.State != WebSocketState.Open)
                         ws.ConnectAsync(new Uri(string.Format("{0}?pos_id={1}&license_uid={2}", server, pos_id, license_id)),
                             source.Token);
-
-                    Thread.Sleep(30000);
                 }
                 catch
                 {
                 }
+
+                Thread.Sleep(30000);
             }
         }
         
@@ -187,12 +194,12 @@ namespace Resto.Front.Api.MineNor
                         ws_native.ConnectAsync(
                             new Uri(string.Format("{0}?pos_id={1}&license_uid={2}", server, pos_id, license_id)),
                             source.Token);
-
-                    Thread.Sleep(30000);
                 }
                 catch
                 {
                 }
+
+                Thread.Sleep(30000);
             }
         }
 
@@ -233,9 +240,8 @@ namespace Resto.Front.Api.MineNor
                             if (result.EndOfMessage)
                             {
                                 await HandleMessageAsync(text);
-                                // The buffer is cleared only after handling the message. If
-                                // handling throws, the partial text is kept and the next message
-                                // is appended to it.
+                                // The buffer is cleared after handling the message; if handling
+                                // throws, the catch below clears it.
                                 text = "";
                             }
                         }
@@ -249,6 +255,7 @@ namespace Resto.Front.Api.MineNor
                 catch (Exception ex)
                 {
                     PluginContext.Log.Error(ex.Message);
+                    text = "";
                 }
                 finally
                 {
@@ -300,6 +307,7 @@ namespace Resto.Front.Api.MineNor
                 catch (Exception ex)
                 {
                     PluginContext.Log.Error(ex.Message);
+                    text = "";
                 }
                 finally
                 {
@@ -315,8 +323,8 @@ namespace Resto.Front.Api.MineNor
             {
                 case "ping":
                 {
-                    // The pong always goes out on the managed socket ws.
-                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("{\"type\": \"pong\"}")), WebSocketMessageType.Text,
+                    // The pong goes out on the socket in use, chosen by the same setting as in InitAsync.
+                    await (Settings.Default.use_native_websocket ? (WebSocket)ws_native : ws).SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("{\"type\": \"pong\"}")), WebSocketMessageType.Text,
                         true, source.Token);
                     break;
                 }
@@ -403,7 +411,9 @@ namespace Resto.Front.Api.MineNor
                                 Date = o.Fields.Date.Value,
                                 Time = TimeSpan.Parse(o.Fields.Time),
                                 Orders = GetReservationOrders(null, o),
-                                TablesIds = GetTablesIds(o.Fields.TableNumbers.Select(p => p.ToString())),
+                                TablesIds = o.Fields.TableNumbers == null
+                                    ? new Guid[0]
+                                    : GetTablesIds(o.Fields.TableNumbers.Select(p => p.ToString())),
                                 ServerTime = DateTime.Parse(o.Fields.ServerTime),
                                 Type = GetReservationType(o),
                                 WaiterId = o.Fields.WaiterId == null ? (Guid?)null : new Guid(o.Fields.WaiterId)
@@ -432,7 +442,7 @@ namespace Resto.Front.Api.MineNor
                                 Phone = o.Fields.Customer?.PhonesArr?.Join()
                             },
                             Comment = o.Fields.Comment,
-                            Date = string.IsNullOrWhiteSpace(o.Fields.Date.Value.ToString()) != false
+                            Date = string.IsNullOrWhiteSpace(o.Fields.Date?.ToString()) != false
                                 ? new DateTime?()
                                 : o.Fields.Date.Value,
                             Duration = o.Fields.Duration,
@@ -444,10 +454,12 @@ namespace Resto.Front.Api.MineNor
                                 ? new Guid[0]
                                 : GetTablesIds(o.Fields.TableNumbers.Select(p => p.ToString())),
                             Type = GetReservationType(o),
-                            Orders = new[]
-                            {
-                                order
-                            }
+                            Orders = order == null
+                                ? Array.Empty<EditOrder>()
+                                : new[]
+                                {
+                                    order
+                                }
                         }).LogExceptions();
 
                         break;

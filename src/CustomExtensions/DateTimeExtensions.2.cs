@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Resto.Front.Api.MineNor.CustomExtensions
 {
@@ -41,14 +42,13 @@ namespace Resto.Front.Api.MineNor.CustomExtensions
         }
 
         /// <summary>
-        /// Date part uses the current culture's default format, so output depends on the machine's
-        /// locale.
+        /// ISO 8601 whatever the machine's locale: 2023-03-24T12:00:00+03:00.
         /// </summary>
         private static string DateTimeFormat(DateTime dt, TimeSpan offset)
         {
             var timeSpanSign = offset < TimeSpan.Zero ? "-" : "+";
             var offsetFormat = offset.ToString(@"hh\:mm");
-            return dt.ToString() + timeSpanSign + offsetFormat;
+            return dt.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + timeSpanSign + offsetFormat;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Resto.Front.Api.MineNor.CustomExtensions
 {
@@ -46,7 +47,7 @@ namespace Resto.Front.Api.MineNor.CustomExtensions
         {
             string sign = offset < TimeSpan.Zero ? "-" : "+";
             string offsetString = offset.ToString(@"hh\:mm");
-            return dt.ToString() + sign + offsetString;
+            return dt.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + sign + offsetString;
         }
     }
 }

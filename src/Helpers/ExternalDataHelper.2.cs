@@ -226,7 +226,7 @@ namespace Resto.Front.Api.MineNor.Helpers
 
                 // Ключи в кэше OrderExternalData не соответствуют orderId, так как кэш может быть пересоздан в случае разбиения заказа, и ключ (Guid) меняется
                 var keys = MineNor.OrderExternalData
-                    .Where(kvp => kvp.Value?.MainOrderId == orderId.Value)
+                    .Where(kvp => kvp.Key != orderId.Value && kvp.Value?.MainOrderId == orderId.Value)
                     .ToList();
 
                 // Проверяем, есть ли сохранённые дочерние заказы в памяти

@@ -276,7 +276,7 @@ namespace Resto.Front.Api.MineNor.Helpers
 
                 // Предварительная выборка дочерних заказов
                 var foundOuterChildOrders = MineNor.OrderExternalData
-                    .Where(kvp => kvp.Value?.MainOrderId == orderId.Value)
+                    .Where(kvp => kvp.Key != orderId.Value && kvp.Value?.MainOrderId == orderId.Value)
                     .ToList();
 
                 // Children recorded on orderId's own entry.

@@ -4,14 +4,9 @@ namespace Resto.Front.Api.MineNor.Helpers
 {
     public static class SettingsSecretWrapper
     {
-        internal const string DefaultPin = "12344321";
-
         /// <summary>
-        /// An empty or whitespace setting falls back to the built-in default.
+        /// The PIN comes from the setting alone; an empty setting authenticates no one.
         /// </summary>
-        public static string Pin => WithDefault(Settings.Default.pin, DefaultPin);
-
-        private static string WithDefault(string value, string defaultValue) =>
-            string.IsNullOrWhiteSpace(value) ? defaultValue : value;
+        public static string Pin => Settings.Default.pin;
     }
 }
