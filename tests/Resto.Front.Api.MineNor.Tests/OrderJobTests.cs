@@ -65,6 +65,11 @@ namespace Resto.Front.Api.MineNor.Tests
             Assert.Equal((int)State.freeze, (int)reply["body"]["status"]);
             Assert.Equal(OrderStatus.Bill, order.Status);
             Assert.All(order.Items.OfType<ProductItem>(), item => Assert.NotNull(item.PrintTime));
+
+            _till.Host.AddPaymentItem(630m, null, _till.Host.PaymentTypes[1], order, null);
+            _till.Host.PayOrder(order, true, null);
+            var closed = _till.Ask(Till.Request("freeze_order", version, new { order_uuid = order.Id.ToString() }, new { again = true }));
+            Assert.NotEqual(200, (int)closed["headers"]["code"]);
         }
 
         [Fact]
@@ -80,6 +85,34 @@ namespace Resto.Front.Api.MineNor.Tests
             Assert.False((bool)check["body"]["split_info"]["is_split"]);
             Assert.True(order.IsFiscalizedBeforePayment);
             Assert.Equal(700m, order.Payments.Single(p => p.Type.Name == "YandexEda").Sum);
+
+            var repeat = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: new { payment_info = new { amount = 700m, payment_method_id = "card-2" } }));
+            Assert.True((bool)repeat["body"]["fiscalized"], (string)repeat["body"]["comment"]);
+            Assert.Single(order.Payments);
+
+            var withoutPaymentInfo = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = _till.OrderAt(2, ("101", 1m)).Id.ToString() }, body: new { }));
+            Assert.False((bool)withoutPaymentInfo["body"]["fiscalized"]);
+            Assert.Equal("payment_info не заполнено", (string)withoutPaymentInfo["body"]["comment"]);
+        }
+
+        /// <summary>Sends a request and returns the check_fiscal that follows it.</summary>
+        private JObject NextCheckFiscal(string request)
+        {
+            lock (_till.Sent)
+                _till.Sent.Clear();
+            _till.Ask(request);
+            return _till.Notification("check_fiscal");
+        }
+
+        [Fact]
+        public void FiscalizeOrderPaysWithThePaymentTypeTheRequestNames()
+        {
+            var order = _till.OrderAt(1, ("101", 1m));
+
+            var check = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: PaymentInfo(350m, "Наличные")));
+
+            Assert.True((bool)check["body"]["fiscalized"], (string)check["body"]["comment"]);
+            Assert.Equal("Наличные", order.Payments.Single().Type.Name);
         }
 
         [Fact]
@@ -92,11 +125,27 @@ namespace Resto.Front.Api.MineNor.Tests
             var check = _till.Notification("check_fiscal");
             Assert.True((bool)check["body"]["split_info"]["is_split"]);
             Assert.True((bool)check["body"]["fiscalized"], (string)check["body"]["comment"]);
+            Assert.Equal(470m, (decimal)check["body"]["payment_info"]["amount"]);
             Assert.Null(_till.Host.TryGetOrderById(order.Id));
             var children = _till.Host.Orders;
             Assert.Equal(new[] { 350m, 120m }, children.Select(c => c.Payments.Single().Sum));
             Assert.All(children, c => Assert.True(c.IsFiscalizedBeforePayment));
             Assert.Equal(children.Select(c => c.Id), ExternalDataHelper.GetChildOrders(order.Id));
+        }
+
+        [Fact]
+        public void FiscalizeOrderOfASplitReportsAChildTheAmountLeavesUncovered()
+        {
+            var order = _till.OrderAt(1, ("101", 1m), ("201", 1m));
+
+            var check = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: PaymentInfo(350m)));
+
+            Assert.False((bool)check["body"]["fiscalized"]);
+            Assert.Equal(new[] { true, false }, check["body"]["split_info"]["children"].Select(c => (bool)c["fiscalized"]));
+
+            // Again, by the parent's id: the uncovered child has no amount of its own.
+            var again = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: PaymentInfo(470m)));
+            Assert.Equal(new[] { true, false }, again["body"]["split_info"]["children"].Select(c => (bool)c["fiscalized"]));
         }
 
         [Fact]
@@ -142,6 +191,22 @@ namespace Resto.Front.Api.MineNor.Tests
         }
 
         [Fact]
+        public void PayOrderV2OfASplitParentClosesAZeroTotalChild()
+        {
+            _till.Host.Sections[0].FiscalChequeBeforePaymentEnabled = true;
+            var tea = _till.Host.Products.Single(p => p.Number == "201");
+            _till.Host.Products.Add(new Product { Number = "202", Name = "Вода", Price = 0m, CookingPlaceType = tea.CookingPlaceType });
+            var order = _till.OrderAt(1, ("101", 1m), ("202", 1m));
+            _till.Ask(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: PaymentInfo(350m)));
+            Assert.NotNull(_till.Notification("check_fiscal"));
+
+            var reply = _till.Ask(Till.Request("pay_order", args: new { order_uuid = order.Id.ToString() }, body: new { success = true }));
+
+            Assert.Equal(200, (int)reply["headers"]["code"]);
+            Assert.All(_till.Host.Orders, child => Assert.Equal(OrderStatus.Closed, child.Status));
+        }
+
+        [Fact]
         public void PayOrderV1PaysTheOrderWithTheYandexEdaPayment()
         {
             var order = _till.OrderAt(1, ("102", 2m));
@@ -165,6 +230,21 @@ namespace Resto.Front.Api.MineNor.Tests
             Assert.Equal("success", (string)reply["headers"]["status"]);
             Assert.Empty(order.Payments);
             Assert.Equal(OrderStatus.New, order.Status);
+        }
+
+        [Fact]
+        public void CancelFiscalizationOfASplitParentCancelsTheChildrenThatAreLeft()
+        {
+            var order = _till.OrderAt(1, ("101", 1m), ("201", 1m));
+            _till.Ask(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: PaymentInfo(470m)));
+            Assert.NotNull(_till.Notification("check_fiscal"));
+            var gone = _till.Host.Orders[1];
+            _till.Host.Orders.Remove(gone);
+
+            var reply = _till.Ask(Till.Request("cancel_fiscalization", args: new { order_uuid = order.Id.ToString() }));
+
+            Assert.Equal("success", (string)reply["headers"]["status"]);
+            Assert.Empty(_till.Host.Orders.Single().Payments);
         }
 
         [Fact]
