@@ -401,7 +401,8 @@ namespace Resto.Front.Api.MineNor {
             AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
 
             // Shuts down only the Application that InitializeUiDispatcher created, not the host's.
-            ShutdownUiDispatcher();
+            if (uiDispatcherCreated)
+                ShutdownUiDispatcher();
             timer?.Dispose();
             closed_reserves.Clear();
             closed_orders.Clear();
@@ -555,11 +556,6 @@ namespace Resto.Front.Api.MineNor {
         private static bool uiDispatcherCreated;
 
         private static void ShutdownUiDispatcher() {
-            if (!uiDispatcherCreated) {
-                return;
-            }
-
-            uiDispatcherCreated = false;
             Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
     }

@@ -96,7 +96,9 @@ namespace Resto.Front.Api.MineNor
                 subscriptions.Pop()?.Dispose();
             }
             AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
-            ShutdownUiDispatcher();
+            // The host's own Application is left running.
+            if (uiDispatcherCreated)
+                ShutdownUiDispatcher();
             timer?.Dispose();
             timer = null;
             closed_reserves.Clear();
@@ -665,10 +667,6 @@ namespace Resto.Front.Api.MineNor
 
         private static void ShutdownUiDispatcher()
         {
-            // The host's own Application is left running.
-            if (!uiDispatcherCreated)
-                return;
-            uiDispatcherCreated = false;
             // Asynchronous: returns before the dispatcher has stopped.
             Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }

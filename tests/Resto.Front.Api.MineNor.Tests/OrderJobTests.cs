@@ -163,6 +163,18 @@ namespace Resto.Front.Api.MineNor.Tests
         }
 
         [Fact]
+        public void PayOrderV2WithoutAPointOfSaleAnswersThePaidOrder()
+        {
+            _till.Host.PointsOfSale.Clear();
+            var order = _till.OrderAt(1, ("101", 1m));
+
+            var reply = _till.Ask(Till.Request("pay_order", args: new { order_uuid = order.Id.ToString() }, body: new { success = true }));
+
+            Assert.Equal(200, (int)reply["headers"]["code"]);
+            Assert.Equal(OrderStatus.Closed, order.Status);
+        }
+
+        [Fact]
         public void PayOrderV2WithAnotherPaymentMethodThanAtFiscalizationSendsOrderChanged()
         {
             var order = _till.OrderAt(1, ("101", 1m));

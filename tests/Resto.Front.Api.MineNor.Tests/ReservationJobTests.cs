@@ -208,7 +208,7 @@ namespace Resto.Front.Api.MineNor.Tests
             var noComment = _till.Ask(Till.Request("create_reservation", data: ReservationData(2, comment: "")));
             var overlap = _till.Ask(Till.Request("create_reservation", data: ReservationData(1, "20:00:00", "+79990000003")));
             var enclosing = _till.Ask(Till.Request("create_reservation", data: ReservationData(1, "17:00:00", "+79990000004", duration: 240)));
-            var backToBack = _till.Ask(Till.Request("create_reservation", data: ReservationData(1, "21:00:00", "+79990000005")));
+            var backToBack = _till.Ask(Till.Request("create_reservation", data: ReservationData(1, "17:00:00", "+79990000005")));
 
             Assert.Equal("блок data не найден", (string)noData["body"]["error"]);
             Assert.Contains("comment", (string)noComment["body"]["headers"]["Error"]["Message"]);
