@@ -103,6 +103,20 @@ namespace Resto.Front.Api.MineNor.Tests
         }
 
         [Fact]
+        public void SocketConnectsAgainAfterTheServiceClosesIt()
+        {
+            var till = new Till();
+            using (Connected(till))
+            {
+                var mark = _service.Mark();
+                _service.Type("close");
+
+                // The receive loop waits 30 s before it connects again.
+                Assert.NotNull(_service.WaitFor(mark, line => line.StartsWith("connected:"), 45));
+            }
+        }
+
+        [Fact]
         public void NotificationsOfOrdersAndReservesGoToTheService()
         {
             var till = new Till();
