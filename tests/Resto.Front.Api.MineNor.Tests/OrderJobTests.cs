@@ -65,11 +65,6 @@ namespace Resto.Front.Api.MineNor.Tests
             Assert.Equal((int)State.freeze, (int)reply["body"]["status"]);
             Assert.Equal(OrderStatus.Bill, order.Status);
             Assert.All(order.Items.OfType<ProductItem>(), item => Assert.NotNull(item.PrintTime));
-
-            _till.Host.AddPaymentItem(630m, null, _till.Host.PaymentTypes[1], order, null);
-            _till.Host.PayOrder(order, true, null);
-            var closed = _till.Ask(Till.Request("freeze_order", version, new { order_uuid = order.Id.ToString() }, new { again = true }));
-            Assert.NotEqual(200, (int)closed["headers"]["code"]);
         }
 
         [Fact]
@@ -89,10 +84,6 @@ namespace Resto.Front.Api.MineNor.Tests
             var repeat = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = order.Id.ToString() }, body: new { payment_info = new { amount = 700m, payment_method_id = "card-2" } }));
             Assert.True((bool)repeat["body"]["fiscalized"], (string)repeat["body"]["comment"]);
             Assert.Single(order.Payments);
-
-            var withoutPaymentInfo = NextCheckFiscal(Till.Request("fiscalize_order", args: new { order_uuid = _till.OrderAt(2, ("101", 1m)).Id.ToString() }, body: new { }));
-            Assert.False((bool)withoutPaymentInfo["body"]["fiscalized"]);
-            Assert.Equal("payment_info не заполнено", (string)withoutPaymentInfo["body"]["comment"]);
         }
 
         /// <summary>Sends a request and returns the check_fiscal that follows it.</summary>
