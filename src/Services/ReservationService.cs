@@ -898,16 +898,17 @@ namespace Resto.Front.Api.MineNor.Services
 
                 // The kind of replacement depends on whether the old reserve had an order, not on
                 // its IsBanquet flag.
+                object created;
+                IReserve recreated;
                 if (reservation.Orders.Any())
                 {
-                    var created = CreateBanquet(reservation, out var banquet);
-                    reserveId = banquet?.Id ?? throw new Exception(JObject.FromObject(created).SelectToken("headers.Error.Message")?.ToString());
+                    created = CreateBanquet(reservation, out recreated);
                 }
                 else
                 {
-                    var created = CreateReserve(reservation, out var r);
-                    reserveId = r?.Id ?? throw new Exception(JObject.FromObject(created).SelectToken("headers.Error.Message")?.ToString());
+                    created = CreateReserve(reservation, out recreated);
                 }
+                reserveId = recreated?.Id ?? throw new Exception(JObject.FromObject(created).SelectToken("headers.Error.Message")?.ToString());
             }
         }
 
