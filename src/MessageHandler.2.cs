@@ -149,10 +149,10 @@ namespace Resto.Front.Api.MineNor
                     HandleV1GetTable(request, response);
                     break;
                 case "freeze_order":
-                    HandleFreezeV1Order(request, response);
+                    HandleV1FreezeOrder(request, response);
                     break;
                 case "pay_order":
-                    HandlePayOrderV1Order(request, response);
+                    HandleV1PayOrder(request, response);
                     break;
             }
         }
@@ -278,7 +278,7 @@ namespace Resto.Front.Api.MineNor
             response.body = new { orders = yandexOrders };
         }
 
-        private void HandlePayOrderV1Order(Request request, Response response)
+        private void HandleV1PayOrder(Request request, Response response)
         {
             var orderId = GetOrderIdFromRequest(request);
 
@@ -435,7 +435,7 @@ namespace Resto.Front.Api.MineNor
             return Guid.Parse(guid);
         }
 
-        private void HandleFreezeV1Order(Request request, Response response)
+        private void HandleV1FreezeOrder(Request request, Response response)
         {
             var orderId = GetOrderIdFromRequest(request);
             var originalOrder = PluginContext.Operations.TryGetOrderById(orderId);
@@ -879,8 +879,8 @@ namespace Resto.Front.Api.MineNor
             else
                 exId = null;
 
-            var reserve1 = PluginContext.Operations.GetReserveById(newId);
-            response.body = _reservationService.GetUpateReservationResponse(reserve1, exId);
+            var updatedReserve = PluginContext.Operations.GetReserveById(newId);
+            response.body = _reservationService.GetUpdateReservationResponse(updatedReserve, exId);
         }
 
         private void HandleCreateReservation(Response response, string text)

@@ -28,7 +28,7 @@ namespace Resto.Front.Api.MineNor
         private readonly IGuestService _guestService;
         private readonly Func<string, Task> _sendResponse;
         private readonly Action<string> _sendText;
-        private readonly Helpers.MessageDeduplicator _deduplicator;
+        private readonly MessageDeduplicator _deduplicator;
         private string _lastVersion = "2.0";
 
         private static readonly ConcurrentDictionary<Guid, Guid> order_id_mapping = new ConcurrentDictionary<Guid, Guid>();
@@ -47,7 +47,7 @@ namespace Resto.Front.Api.MineNor
             _guestService = guestService ?? throw new ArgumentNullException(nameof(guestService));
             _sendResponse = sendResponse ?? throw new ArgumentNullException(nameof(sendResponse));
             _sendText = sendText ?? throw new ArgumentNullException(nameof(sendText));
-            _deduplicator = new Helpers.MessageDeduplicator(_log);
+            _deduplicator = new MessageDeduplicator(_log);
         }
 
         public async Task HandleMessageAsync(string text)
@@ -60,11 +60,11 @@ namespace Resto.Front.Api.MineNor
                 if (request == null) return;
 
                 // Кэш: проверяем идентичный запрос по содержимому
-                var dedupKey = Helpers.MessageDeduplicator.ExtractDedupKey(text);
+                var dedupKey = MessageDeduplicator.ExtractDedupKey(text);
                 if (_deduplicator.TryGetCachedResponse(dedupKey, out var cachedResponse))
                 {
                     _log.Info($"[DEDUP] Request handled from cache (key: {dedupKey})");
-                    await _sendResponse(Helpers.MessageDeduplicator.WithMessageUuid(cachedResponse, request.message_uuid));
+                    await _sendResponse(MessageDeduplicator.WithMessageUuid(cachedResponse, request.message_uuid));
                     return;
                 }
 
@@ -143,7 +143,7 @@ namespace Resto.Front.Api.MineNor
         /// <summary>
         /// Парсит JSON-сообщение. Возвращает null для не-JSON (логирует как warning) или при ошибке парсинга.
         /// </summary>
-        private Models.Request? TryParseRequest(string text)
+        private Models.Request TryParseRequest(string text)
         {
             var trimmed = text?.TrimStart();
 
@@ -225,10 +225,10 @@ namespace Resto.Front.Api.MineNor
                     HandleV1GetTable(request, response);
                     break;
                 case "freeze_order":
-                    HandleFreezeV1Order(request, response);
+                    HandleV1FreezeOrder(request, response);
                     break;
                 case "pay_order":
-                    HandlePayOrderV1Order(request, response);
+                    HandleV1PayOrder(request, response);
                     break;
             }
         }
@@ -324,7 +324,7 @@ namespace Resto.Front.Api.MineNor
             response.body = new { orders };
         }
 
-        private void HandlePayOrderV1Order(Models.Request request, Models.Response response)
+        private void HandleV1PayOrder(Models.Request request, Models.Response response)
         {
             var orderId = GetOrderIdFromRequest(request);
             if (order_id_mapping.ContainsKey(orderId))
@@ -471,7 +471,7 @@ namespace Resto.Front.Api.MineNor
             return Guid.Parse(request.headers.args.ContainsKey("order_uuid") ? request.headers.args["order_uuid"] : Guid.Empty.ToString());
         }
 
-        private void HandleFreezeV1Order(Models.Request request, Models.Response response)
+        private void HandleV1FreezeOrder(Models.Request request, Models.Response response)
         {
             var orderId = GetOrderIdFromRequest(request);
             var order = PluginContext.Operations.TryGetOrderById(orderId);
@@ -565,7 +565,7 @@ namespace Resto.Front.Api.MineNor
             response.body = OrderConverter.ConvertToYandexOrder(PluginContext.Operations.GetOrderById(order.Id));
         }
 
-        private void HandleV2PayOrder(Models.Request request, Models.Response? response, string text)
+        private void HandleV2PayOrder(Models.Request request, Models.Response response, string text)
         {
             var orderId = GetOrderIdFromRequest(request);
 
@@ -750,7 +750,7 @@ namespace Resto.Front.Api.MineNor
             }
         }
 
-        private void HandleCancelFiscalization(Models.Request request, Models.Response? response)
+        private void HandleCancelFiscalization(Models.Request request, Models.Response response)
         {
             var orderId = GetOrderIdFromRequest(request);
 
@@ -852,20 +852,20 @@ namespace Resto.Front.Api.MineNor
 
             var request = JObject.Parse(data).ToObject<CancelReservationRequest>();
 
-            var reserveId = PluginContext.Operations.GetReserveById(request.ReserveId) ?? PluginContext.Operations.TryGetReserveByExternalId(request.ReserveId);
+            var reserve = PluginContext.Operations.GetReserveById(request.ReserveId) ?? PluginContext.Operations.TryGetReserveByExternalId(request.ReserveId);
 
-            if (reserveId == null)
+            if (reserve == null)
             {
                 throw new EntityNotFoundException(request.ReserveId, "Не найдено бронирование");
             }
 
-            if (reserveId.Status == ReserveStatus.CLOSED)
+            if (reserve.Status == ReserveStatus.CLOSED)
                 throw new InvalidOperationException("Бронирование уже закрыто");
 
-            if (reserveId.IsBanquet && reserveId.Status == ReserveStatus.COMING)
+            if (reserve.IsBanquet && reserve.Status == ReserveStatus.COMING)
                 throw new InvalidOperationException("Банкет уже начался");
 
-            PluginContext.Operations.CancelReserve(reserveId, request.CancelReasonCode, CredentialsHelper.GetCredentials());
+            PluginContext.Operations.CancelReserve(reserve, request.CancelReasonCode, CredentialsHelper.GetCredentials());
             response.body = new { reserve_id = request.ReserveId, cancel_reason_code = request.CancelReasonCode, status_description = "Бронь успешно отменена" };
         }
 
@@ -880,10 +880,10 @@ namespace Resto.Front.Api.MineNor
 
             var request = JObject.Parse(data).ToObject<EditReservation>();
 
-            var res = PluginContext.Operations.GetReserveById(request.Id);
-            Guid? delReserveId = res.Id;
+            var reserve = PluginContext.Operations.GetReserveById(request.Id);
+            Guid? delReserveId = reserve.Id;
 
-            _reservationService.UpdateReservation(res, request, out var id);
+            _reservationService.UpdateReservation(reserve, request, out var id);
 
             if (delReserveId != id)
             {
@@ -894,8 +894,8 @@ namespace Resto.Front.Api.MineNor
                 delReserveId = null;
             }
 
-            var reserveId = PluginContext.Operations.GetReserveById(id);
-            response.body = _reservationService.GetUpateReservationResponse(reserveId, delReserveId);
+            var updatedReserve = PluginContext.Operations.GetReserveById(id);
+            response.body = _reservationService.GetUpdateReservationResponse(updatedReserve, delReserveId);
         }
 
         private void HandleCreateReservation(Models.Response response, string text)
@@ -922,11 +922,11 @@ namespace Resto.Front.Api.MineNor
 
         }
 
-        private void HandleGetHallPlan(Models.Response r)
+        private void HandleGetHallPlan(Models.Response response)
         {
             var sections = PluginContext.Operations.GetRestaurantSections();
 
-            r.body = new
+            response.body = new
             {
                 sections = sections.Select(restaurantSection =>
                 {

@@ -11,7 +11,7 @@ namespace Resto.Front.Api.MineNor.Interfaces;
 
 internal interface IReservationService
 {
-	object GetUpateReservationResponse(IReserve updatedReservation, Guid? oldReserveId);
+	object GetUpdateReservationResponse(IReserve updatedReservation, Guid? oldReserveId);
 
 	string CreateResponse(IOrder order, IReserve reserve, string methodName);
 

@@ -11,7 +11,7 @@ namespace Resto.Front.Api.MineNor.Interfaces
         /// <summary>
         /// oldReserveId is nullable, so an update may come without a previous reserve ID.
         /// </summary>
-        object GetUpateReservationResponse(IReserve updatedReservation, Guid? oldReserveId);
+        object GetUpdateReservationResponse(IReserve updatedReservation, Guid? oldReserveId);
 
         string CreateResponse(IOrder order, IReserve reserve, string methodName);
 

@@ -143,7 +143,7 @@ namespace Resto.Front.Api.MineNor.Services
         }
 
 
-        public object GetUpateReservationResponse(IReserve updatedReservation, Guid? oldReserveId)
+        public object GetUpdateReservationResponse(IReserve updatedReservation, Guid? oldReserveId)
         {
             var statusCode = GetReservationStatus(updatedReservation);
 
@@ -391,8 +391,8 @@ namespace Resto.Front.Api.MineNor.Services
                 if (reserve.Order != null)
                 {
                     _operations.RemoveOrderClient(reserve.Order, reserve.Client, GetCredentials());
-                    var newClient1 = _operations.TryGetClientByPhone(client.Phone, GetCredentials());
-                    _operations.AddClientToOrder(reserve.Order, newClient1, GetCredentials());
+                    var newClient = _operations.TryGetClientByPhone(client.Phone, GetCredentials());
+                    _operations.AddClientToOrder(reserve.Order, newClient, GetCredentials());
                 }
 
                 // This is thrown even after a successful update. UpdateReservation catches it and
@@ -977,10 +977,10 @@ namespace Resto.Front.Api.MineNor.Services
         private void UpdateBanquet(IReserve reserve, EditReservation data)
         {
             var order = _operations.GetOrderById(reserve.Order.Id);
-            var editSession1 = _operations.CreateEditSession();
+            var editSession = _operations.CreateEditSession();
 
             if (data.WaiterId != null)
-                editSession1.ChangeOrderWaiter(order,
+                editSession.ChangeOrderWaiter(order,
                     _operations.GetUserById(data.WaiterId.Value));
 
             foreach (var item in data.Orders.SelectMany(o => o.Items))
@@ -992,7 +992,7 @@ namespace Resto.Front.Api.MineNor.Services
                     if (existItem != null)
                     {
                         if (item.Quantity > 0)
-                            editSession1.ChangeOrderCookingItemAmount(item.Quantity,
+                            editSession.ChangeOrderCookingItemAmount(item.Quantity,
                                 existItem, order);
 
                         foreach (var mod in item.Modificators)
@@ -1000,7 +1000,7 @@ namespace Resto.Front.Api.MineNor.Services
                             if (mod.Quantity > 0)
                             {
                                 var existMod = existItem.AssignedModifiers.FirstOrDefault(x => x.Product.Id == new Guid(mod.Id));
-                                editSession1.ChangeOrderModifierItemAmount(mod.Quantity, order,
+                                editSession.ChangeOrderModifierItemAmount(mod.Quantity, order,
                                     existItem, existMod);
                             }
                         }
@@ -1019,12 +1019,12 @@ namespace Resto.Front.Api.MineNor.Services
                         // this may be null when no guest matches.
                         var cookingOrderGuest = order.Guests.FirstOrDefault(x => x.Name == client.Name);
                         var orderedItem =
-                            editSession1.AddOrderProductItem(item.Quantity, product, order, cookingOrderGuest);
+                            editSession.AddOrderProductItem(item.Quantity, product, order, cookingOrderGuest);
                         foreach (var modificator in item.Modificators)
                         {
                             var modificatorItem =
                                 _operations.GetProductById(new Guid(modificator.Id));
-                            editSession1.AddOrderModifierItem(modificator.Quantity,
+                            editSession.AddOrderModifierItem(modificator.Quantity,
                                 modificatorItem, null, order, orderedItem);
                         }
                     }
@@ -1033,12 +1033,12 @@ namespace Resto.Front.Api.MineNor.Services
                 {
                     var existItem = order.Items.OfType<IOrderProductItem>()
                         .FirstOrDefault(x => x.Product.Number == item.Number);
-                    editSession1.DeleteOrderItem(order, existItem);
+                    editSession.DeleteOrderItem(order, existItem);
                 }
             }
 
-            if (editSession1.HasChanges)
-                _operations.SubmitChanges(editSession1, GetCredentials());
+            if (editSession.HasChanges)
+                _operations.SubmitChanges(editSession, GetCredentials());
         }
 
         private ICredentials GetCredentials()
