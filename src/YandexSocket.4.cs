@@ -329,38 +329,38 @@ namespace Resto.Front.Api.MineNor
             // Every call authenticates anew with the configured PIN.
             return PluginContext.Operations.AuthenticateByPin(Settings.Default.pin);
         }
-        public static Models.Order ConvertToYandexOrder(IOrder a, string posName = null)
+        public static Models.Order ConvertToYandexOrder(IOrder order, string posName = null)
         {
             return new Models.Order
             {
-                table_id = a.Tables.FirstOrDefault()?.Id.ToString(),
-                order_uuid = (!order_reverse_id_mapping.ContainsKey(a.Id) ? a.Id : order_reverse_id_mapping[a.Id]).ToString(),
-                inner_order_id = a.Number.ToString(),
-                status = a.Status switch
+                table_id = order.Tables.FirstOrDefault()?.Id.ToString(),
+                order_uuid = (!order_reverse_id_mapping.ContainsKey(order.Id) ? order.Id : order_reverse_id_mapping[order.Id]).ToString(),
+                inner_order_id = order.Number.ToString(),
+                status = order.Status switch
                 {
                     OrderStatus.NotPrinted => State.created,
                     OrderStatus.Bill => State.closed,
                     _ => State.deleted,
                 },
-                amount = a.ResultSum,
-                amount_total = a.FullSum,
-                discount_val = a.FullSum - a.ResultSum,
-                items = GetOrderItems(a.Items, posName),
-                waiter_id = a.Waiter?.Id.ToString() ?? a.Cashier?.Id.ToString(),
-                waiter_name = (a.Waiter?.Name ?? a.Cashier?.Name)?.ToString(),
-                pos_order_type = GetOrderType(a),
-                tips_link = a.Waiter?.CellPhone,
+                amount = order.ResultSum,
+                amount_total = order.FullSum,
+                discount_val = order.FullSum - order.ResultSum,
+                items = GetOrderItems(order.Items, posName),
+                waiter_id = order.Waiter?.Id.ToString() ?? order.Cashier?.Id.ToString(),
+                waiter_name = (order.Waiter?.Name ?? order.Cashier?.Name)?.ToString(),
+                pos_order_type = GetOrderType(order),
+                tips_link = order.Waiter?.CellPhone,
             };
         }
-        private static string GetOrderType(IOrder a)
+        private static string GetOrderType(IOrder order)
         {
-            // Delivery is tested before banquet, so a delivery order is always reported as
+            // Delivery is tested before banquet, so order delivery order is always reported as
             // delivery.
-            if (a is IDeliveryOrder)
+            if (order is IDeliveryOrder)
             {
                 return "delivery";
             }
-            if (a.IsBanquetOrder)
+            if (order.IsBanquetOrder)
             {
                 return "banquet";
             }

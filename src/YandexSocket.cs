@@ -399,11 +399,11 @@ namespace Resto.Front.Api.MineNor
         // Unified async sender
         private Task SendTextAsync(string text)
         {
-            var s = ActiveSocket;
+            var socket = ActiveSocket;
             // When the socket is missing or not open, the text is dropped without an error.
-            if (s != null && s.State == WebSocketState.Open)
+            if (socket != null && socket.State == WebSocketState.Open)
             {
-                return s.SendAsync(
+                return socket.SendAsync(
                     new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)),
                     WebSocketMessageType.Text,
                     true,

@@ -73,33 +73,33 @@ namespace Resto.Front.Api.MineNor.Helpers
             }
         }
 
-        public static Order ConvertToYandexOrder(IOrder a, Guid? parent_order_uuid = null, string posName = null, string requestedTableNumber = null)
+        public static Order ConvertToYandexOrder(IOrder order, Guid? parent_order_uuid = null, string posName = null, string requestedTableNumber = null)
         {
             if (posName == null)
-                posName = ResolvePosName(a);
+                posName = ResolvePosName(order);
             // An explicit parent ID wins over the one stored on the order.
-            var parentOrderId = parent_order_uuid ?? ExternalDataHelper.GetParentOrderId(a);
+            var parentOrderId = parent_order_uuid ?? ExternalDataHelper.GetParentOrderId(order);
             // Discount is FullSum minus ResultSum: 1000 and 850 give 150. Classificators stays
             // null when no point of sale was resolved.
-            var order_data = new Order
+            var yandexOrder = new Order
             {
-                table_id = GetTableId(a, requestedTableNumber),
-                order_uuid = order_reverse_id_mapping.ContainsKey(a.Id) ? order_reverse_id_mapping[a.Id].ToString() : a.Id.ToString(),
-                inner_order_id = a.Number.ToString(),
-                status = a.Status == OrderStatus.New ? State.open : a.Status == OrderStatus.Bill ? State.freeze : State.paid,
-                amount = a.ResultSum,
-                amount_total = a.FullSum,
-                discount_val = a.FullSum - a.ResultSum,
-                items = OrderItemHelper.GetOrderItems(a.Items, posName),
-                waiter_id = a.Waiter?.Id.ToString() ?? a.Cashier?.Id.ToString(),
-                waiter_name = a.Waiter?.Name ?? a.Cashier?.Name,
-                pos_order_type = GetOrderType(a),
-                tips_link = a.Waiter?.CellPhone,
+                table_id = GetTableId(order, requestedTableNumber),
+                order_uuid = order_reverse_id_mapping.ContainsKey(order.Id) ? order_reverse_id_mapping[order.Id].ToString() : order.Id.ToString(),
+                inner_order_id = order.Number.ToString(),
+                status = order.Status == OrderStatus.New ? State.open : order.Status == OrderStatus.Bill ? State.freeze : State.paid,
+                amount = order.ResultSum,
+                amount_total = order.FullSum,
+                discount_val = order.FullSum - order.ResultSum,
+                items = OrderItemHelper.GetOrderItems(order.Items, posName),
+                waiter_id = order.Waiter?.Id.ToString() ?? order.Cashier?.Id.ToString(),
+                waiter_name = order.Waiter?.Name ?? order.Cashier?.Name,
+                pos_order_type = GetOrderType(order),
+                tips_link = order.Waiter?.CellPhone,
                 parent_order_uuid = parentOrderId?.ToString(),
-                classificators = posName == null ? null : new List<Classificator> { new Classificator { name = posName, inn = InnHelper.GetInn(posName), result_sum = a.ResultSum } }
+                classificators = posName == null ? null : new List<Classificator> { new Classificator { name = posName, inn = InnHelper.GetInn(posName), result_sum = order.ResultSum } }
             };
 
-            return order_data;
+            return yandexOrder;
         }
 
         /// <summary>
@@ -126,11 +126,11 @@ namespace Resto.Front.Api.MineNor.Helpers
         /// Delivery is checked before banquet, so a delivery order flagged as banquet still reports
         /// "delivery".
         /// </summary>
-        private static string GetOrderType(IOrder a)
+        private static string GetOrderType(IOrder order)
         {
-            if (a is IDeliveryOrder)
+            if (order is IDeliveryOrder)
                 return "delivery";
-            if (a.IsBanquetOrder)
+            if (order.IsBanquetOrder)
                 return "banquet";
             return "table-order";
         }

@@ -53,22 +53,22 @@ public class PaymentService : IPaymentService, IDisposable
             {
                 var ordersResult = new List<SplitChild>();
                 var orderResult = new SplitChild();
-                foreach (var childOrder in childOrders)
+                foreach (var childOrderId in childOrders)
                 {
-                    var o = PluginContext.Operations.GetOrderById(childOrder);
-                    if (!o.IsFiscalizedBeforePayment)
+                    var childOrder = PluginContext.Operations.GetOrderById(childOrderId);
+                    if (!childOrder.IsFiscalizedBeforePayment)
                     {
-                        MineNor.fiscalizationContext.TryGetValue(childOrder, out var orderPaymentInfo);
+                        MineNor.fiscalizationContext.TryGetValue(childOrderId, out var orderPaymentInfo);
 
-                        var checkResult = PluginContext.Operations.NeedToSplitOrderBeforePayment(o);
+                        var checkResult = PluginContext.Operations.NeedToSplitOrderBeforePayment(childOrder);
 
-                        TryPrintFiscalChequeForSplitOrder(o, checkResult, paymentType, orderPaymentInfo?.Amount ?? 0, ref orderResult);
+                        TryPrintFiscalChequeForSplitOrder(childOrder, checkResult, paymentType, orderPaymentInfo?.Amount ?? 0, ref orderResult);
                         ordersResult.Add(orderResult);
                     }
                     else
                     {
-                        _log.Info($"Дочерний заказ {o.Id} уже фискализован");
-                        ordersResult.Add(new SplitChild { OrderUuid = o.Id.ToString(), Fiscalized = true, Amount = o.ResultSum, Comment = "Заказ уже фискализован" });
+                        _log.Info($"Дочерний заказ {childOrder.Id} уже фискализован");
+                        ordersResult.Add(new SplitChild { OrderUuid = childOrder.Id.ToString(), Fiscalized = true, Amount = childOrder.ResultSum, Comment = "Заказ уже фискализован" });
                     }
                 }
                 // The whole split counts as fiscalized only if every child is. For an empty child
@@ -246,7 +246,7 @@ public class PaymentService : IPaymentService, IDisposable
         return ordersResult;
     }
 
-    private void TryPrintFiscalChequeForSplitOrder(IOrder order, CheckSplitResultDto checkResult, IPaymentType paymentType, decimal amount, ref SplitChild ordersResult)
+    private void TryPrintFiscalChequeForSplitOrder(IOrder order, CheckSplitResultDto checkResult, IPaymentType paymentType, decimal amount, ref SplitChild orderResult)
     {
         _log.Info("PrintFiscalChequeBeforePaymentOrder");
         var isSuccess = true;
@@ -311,7 +311,7 @@ public class PaymentService : IPaymentService, IDisposable
         {
             // This assignment runs on every path, so the caller always gets an entry for this
             // order: the success comment, or the comment set by whichever catch ran.
-            ordersResult = new SplitChild
+            orderResult = new SplitChild
             {
                 Comment = comment,
                 Fiscalized = isSuccess,
@@ -481,16 +481,16 @@ public class PaymentService : IPaymentService, IDisposable
         // one of the split children. The order is switched to that child when one is found.
         if (isPayMethod && expectedPaymentSum != data.Amount)
         {
-            var childIrder = ExternalDataHelper.GetChildOrder(order.Id, data);
-            if (childIrder != null)
+            var childOrder = ExternalDataHelper.GetChildOrder(order.Id, data);
+            if (childOrder != null)
             {
-                order = childIrder;
+                order = childOrder;
             }
         }
 
         if (isPayMethod)
         {
-            var savedOrderByRequestId = order.TryGetOrderExternalDataByKey("pay_yandex_order");
+            var savedOrderByRequestId = order.TryGetOrderExternalDataByKey(MineNor.PayOrderExternalDataKey);
 
             // Reads the first table, so the order must have at least one. A different request id
             // already saved on a fiscal-before-payment order is refused, so each order is paid
@@ -510,10 +510,10 @@ public class PaymentService : IPaymentService, IDisposable
             // stops there without checking the child's status.
             if (!isPayMethod)
             {
-                var childIrder = ExternalDataHelper.GetChildOrder(order.Id, data);
-                if (childIrder != null)
+                var childOrder = ExternalDataHelper.GetChildOrder(order.Id, data);
+                if (childOrder != null)
                 {
-                    order = childIrder;
+                    order = childOrder;
                     _log.Info($"Найден дочерний заказ {order.Id} для родительского {parentOrderId}");
                     return;
                 }
@@ -778,13 +778,13 @@ public class PaymentService : IPaymentService, IDisposable
     {
         var currentOrder = _operations.GetOrderById(order.Id);
 
-        var savedOrderByRequestId = currentOrder.TryGetOrderExternalDataByKey("pay_yandex_order");
+        var savedOrderByRequestId = currentOrder.TryGetOrderExternalDataByKey(MineNor.PayOrderExternalDataKey);
         // The request id is saved only once, and only on an open order. This is the value
         // ValidateOrderState compares with later request ids.
         if (savedOrderByRequestId == null && !string.IsNullOrEmpty(requestId) && currentOrder.Status != OrderStatus.Closed && currentOrder.Status != OrderStatus.Deleted)
         {
             _log.Info($"Добавляем внешние данные к заказу {currentOrder.Id}, requestId={requestId}");
-            _operations.AddOrderExternalData("pay_yandex_order", new ExternalDataItem(requestId, true), currentOrder, CredentialsHelper.GetCredentials());
+            _operations.AddOrderExternalData(MineNor.PayOrderExternalDataKey, new ExternalDataItem(requestId, true), currentOrder, CredentialsHelper.GetCredentials());
         }
 
         _operations.PayOrder(currentOrder, true, CredentialsHelper.GetCredentials());
