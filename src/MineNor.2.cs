@@ -47,7 +47,7 @@ namespace Resto.Front.Api.MineNor {
         private List<(Guid, DateTime)> closed_orders = new List<(Guid, DateTime)>();
         private List<(Guid, DateTime)> closed_reserves = new List<(Guid, DateTime)>();
 
-        private static YandexPaymentProcessor paymentSystem1;
+        private static YandexPaymentProcessor paymentSystem;
         private YandexSocket _socket;
         public static TimeSpan offset;
 
@@ -83,8 +83,8 @@ namespace Resto.Front.Api.MineNor {
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
                 subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(this.OnOrderSplitByCashRegisters));
 
-                paymentSystem1 = new YandexPaymentProcessor();
-                IDisposable subscription = PluginContext.Operations.RegisterPaymentSystem(paymentSystem1, false, default(FiscalPaymentTypeGroup));
+                paymentSystem = new YandexPaymentProcessor();
+                IDisposable subscription = PluginContext.Operations.RegisterPaymentSystem(paymentSystem, false, default(FiscalPaymentTypeGroup));
                 subscriptions.Push(subscription);
 
                 // Checked after the payment system is registered; throwing here goes to the catch

@@ -41,7 +41,7 @@ namespace Resto.Front.Api.MineNor
         /// payment system, sends order and reservation events over the socket and shares settings
         /// across terminals. The processor is static so it lives as long as the plugin.
         /// </summary>
-        private static YandexPaymentProcessor paymentSystem1;
+        private static YandexPaymentProcessor paymentSystem;
         private static string serviceName = "Resto.Front.Api.MineNor";
         private static string sendSettingsOperationName = "SetSettings";
         private static string getSettingsOperationName = "GetSettings";
@@ -128,10 +128,10 @@ namespace Resto.Front.Api.MineNor
                 timer = new Timer(ClearClosedOrders, null, TimeSpan.Zero, _checkInterval);
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
                 subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(
-                    (Action<(IOrder, Guid[], IUser)>)OnOrderSplitByCashRegisters));
+                    OnOrderSplitByCashRegisters));
 
-                paymentSystem1 = new YandexPaymentProcessor();
-                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem1, false,
+                paymentSystem = new YandexPaymentProcessor();
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem, false,
                     FiscalPaymentTypeGroup.Cash));
                 
                 if (PaymentType == null)
@@ -178,12 +178,12 @@ namespace Resto.Front.Api.MineNor
         /// </summary>
         internal static void SaveExternalData(Guid orderId)
         {
-            var isItem = PluginContext.Operations.TryGetOrderExternalDataByKey(
+            var externalDataJson = PluginContext.Operations.TryGetOrderExternalDataByKey(
                 PluginContext.Operations.GetOrderById(orderId),
                 externalKeyData);
 
-            var externalData = isItem is not null 
-                ? JsonConvert.DeserializeObject<ExternalDataHelper.ExternalData>(isItem) ?? new ExternalDataHelper.ExternalData { MainOrderId = orderId }
+            var externalData = externalDataJson is not null 
+                ? JsonConvert.DeserializeObject<ExternalDataHelper.ExternalData>(externalDataJson) ?? new ExternalDataHelper.ExternalData { MainOrderId = orderId }
                 : new ExternalDataHelper.ExternalData { MainOrderId = orderId };
 
             if (externalData.MainOrderId == Guid.Empty)
@@ -261,7 +261,7 @@ namespace Resto.Front.Api.MineNor
                             Properties.Settings.Default.setting_completed = false;
                             Properties.Settings.Default.api_key = string.Empty;
                             Properties.Settings.Default.Save();
-                            Configure(ctx, out var errorCode_, out error, out connectResponse, out var cancel);
+                            Configure(ctx, out var errorCode, out error, out connectResponse, out var cancel);
                             if (cancel)
                                 return;
                             break;
@@ -389,7 +389,7 @@ namespace Resto.Front.Api.MineNor
             }
         }
 
-        private void Connect((Resto.Front.Api.UI.IViewManager view, IReceiptPrinter) p, string auth_code,
+        private void Connect((IViewManager view, IReceiptPrinter) p, string auth_code,
             out YandexEdaClient.ConnectResponse connectResponse,
             out string statusMessage, out HttpStatusCode? error)
         {
@@ -426,7 +426,7 @@ namespace Resto.Front.Api.MineNor
                 PluginContext.Operations.AddNotificationMessage(statusMessage, "Яндекс.Еда");
         }
 
-        public static void SyncSettings(System.Collections.Generic.Dictionary<string, string> settings)
+        public static void SyncSettings(Dictionary<string, string> settings)
         {
             // Every terminal that is main in any group is skipped, not just the host group's main.
             var mainTerminals = PluginContext.Operations.GetTerminalsGroups()

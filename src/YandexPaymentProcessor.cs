@@ -24,9 +24,9 @@ namespace Resto.Front.Api.MineNor
     {
         #region Public property
 
-        public string PaymentSystemKey => $"YandexEda";
+        public string PaymentSystemKey => "YandexEda";
 
-        public string PaymentSystemName => $"YandexEda";
+        public string PaymentSystemName => "YandexEda";
         #endregion
 
         #region Public methods
