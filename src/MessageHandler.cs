@@ -911,12 +911,12 @@ namespace Resto.Front.Api.MineNor
             if (request.Orders.Any())
             {
                 request.Type = Enums.ReservationType.Banquet;
-                response.body = _reservationService.CreateBanquet(request, out var reserv);
+                response.body = _reservationService.CreateBanquet(request, out _);
                 return;
             }
 
             else
-                response.body = _reservationService.CreateReserve(request, out var reserv);
+                response.body = _reservationService.CreateReserve(request, out _);
 
 
 
@@ -1286,13 +1286,6 @@ namespace Resto.Front.Api.MineNor
         public string CreateFiskalizationRequest(Guid orderId, FiskalizationResult result,
             FiscalNotificationPaymentInfo paymentInfo, string comment)
         {
-            var eventType = "check_fiscal";
-            var messageType = "request";
-            var timestamp = OrderItemHelper.GenerateTimestamp();
-            var orderUuid = orderId.ToString();
-
-            var status = result.fiscalized;
-            var errorComment = result.comment ?? comment;
             var fiscalPaymentInfo = new
             {
                 amount = paymentInfo.Amount,
@@ -1323,18 +1316,18 @@ namespace Resto.Front.Api.MineNor
 
             var data = new
             {
-                order_uuid = orderUuid,
-                fiscalized = status,
-                comment = errorComment,
+                order_uuid = orderId.ToString(),
+                fiscalized = result.fiscalized,
+                comment = result.comment ?? comment,
                 payment_info = fiscalPaymentInfo,
                 split_info = splitInfo,
             };
 
             var fiskalizationNotification = new
             {
-                method = eventType,
-                type = messageType,
-                timestamp = timestamp,
+                method = "check_fiscal",
+                type = "request",
+                timestamp = OrderItemHelper.GenerateTimestamp(),
                 body = data
             };
 
