@@ -354,7 +354,7 @@ namespace Resto.Front.Api.MineNor
         }
         private static string GetOrderType(IOrder order)
         {
-            // Delivery is tested before banquet, so order delivery order is always reported as
+            // Delivery is tested before banquet, so a delivery order is always reported as
             // delivery.
             if (order is IDeliveryOrder)
             {
